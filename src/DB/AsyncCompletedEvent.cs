@@ -1,0 +1,4 @@
+namespace Ax.DB
+{
+    public delegate void AsyncCompletedEventHandler(object value, string? transactionID);
+}

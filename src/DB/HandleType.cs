@@ -1,0 +1,13 @@
+using System;
+
+namespace Ax.DB
+{
+    [Serializable]
+    public enum HandleType
+    {
+        Add,
+        Edit,
+        Delete,
+        Select,
+    }
+}

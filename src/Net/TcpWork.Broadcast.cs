@@ -1,0 +1,412 @@
+using System;
+using System.Collections.Generic;
+using Ax.Tools;
+
+namespace Ax.Net
+{
+    public partial class TcpWork
+    {
+        /// <summary>
+        /// One locked entry point for the receive dictionary: 0 stores, 1 resets and removes by
+        /// value.Flags, 2 looks up, 3 clears. Nothing is done unless connected.
+        /// </summary>
+        private CacheEntry RegisterDictHandlerByte(byte key, CacheEntry value, int flag)
+        {
+            lock (receiveBufDict)
+            {
+                if (receiveBufDict == null) return null;
+                if (State != SocketState.Connect)
+                {
+                    return null;
+                }
+                switch (flag)
+                {
+                    case 0:
+                        receiveBufDict[key] = value; return value;
+                    case 1:
+                        value.Reset();
+                        receiveBufDict.Remove(value.Flags);
+                        return null;
+                    case 2:
+                        if (!receiveBufDict.ContainsKey(key)) return null;
+                        return receiveBufDict[key];
+                    case 3:
+                        receiveBufDict.Clear();
+                        return null;
+                    default:
+                        return null;
+                }
+            }
+        }
+
+        #region 组包
+
+        /// <summary>
+        ///     创建当前服务器的广播类型
+        /// </summary>
+        private void CreateBroadcastType()
+        {
+            broadcastBits.Clear();
+            int tempClac = 0;
+            // Splits the broadcast type into its set bits, e.g. 13 gives 1, 4 and 8.
+            int temp = BroadcastType;
+            while (temp > 0)
+            {
+                int n = (int)(temp % 2 * Math.Pow(2.0, tempClac++));
+                if (n != 0) broadcastBits.Add((Byte)n);
+                temp = (int)(temp / 2);
+            }
+        }
+
+        #endregion
+
+        #region 解包
+
+        /// <summary>
+        ///     地址解包
+        /// </summary>
+        /// <returns></returns>
+        private bool PacketAddressing()
+        {
+            // At least 3 bytes are needed to read the header and the command byte.
+            while (receiveCache.Count > 2)
+            {
+                if (State != SocketState.Connect)
+                {
+                    return false;
+                }
+                //验证包头
+                if (receiveCache[0] != 0x40 || receiveCache[1] != 0x2A)
+                {
+                    SysLog.WriteLog("Work", "bufferprotocol error");
+                    // A bad header drops everything buffered, since there is no way to find the
+                    // next frame; a server also closes the link.
+                    receiveCache.Clear();
+                    if (Owner.isServer)
+                    {
+                        IsStopping = false;
+                        SocketColseHandle(1);
+                    }
+                    return false;
+                }
+                //长度
+                var cmd = (MessageType)receiveCache[2];
+                int totalLength;
+                switch (cmd)
+                {
+                    case MessageType.HaveAxData:
+                        // HaveAxData is a fixed 8-byte frame: header, command, flags, kind,
+                        // segment count and two CRC bytes.
+                        totalLength = 8;
+                        break;
+                    case MessageType.SPBuffer:
+                        {
+                            // Bytes 5 and 6 hold the payload length, so the frame is waited on
+                            // until they have arrived.
+                            if (receiveCache.Count < 7) return true;   //<7 wait more receive
+                            byte lBuf = receiveCache[5];
+                            byte hBuf = receiveCache[6];
+                            // The length is built as lBuf * 0xff + hBuf, not * 256, and
+                            // receiveBufferSize is added as the header size; e.g. 1, 2 with a
+                            // header of 7 gives 264 bytes.
+                            totalLength = lBuf * 0xff + hBuf + Owner.receiveBufferSize;
+                        }
+                        break;
+                    default:
+                        totalLength = 0x4;
+                        break;
+                }
+
+                if (receiveCache.Count < totalLength) return true;       //<totalLength wait more receive
+                var packetBytes = new byte[totalLength];
+                receiveCache.CopyTo(0, packetBytes, 0, packetBytes.Length);
+                receiveCache.RemoveRange(0, totalLength);
+                // A false result from the handler, such as after a close command, stops parsing of
+                // any bytes still left.
+                if (!PacketHandle(cmd, packetBytes)) return false;
+            }
+            return true;
+        }
+
+        private bool PacketHandle(MessageType type, byte[] buffer)
+        {
+            if (IsClosedByUser) return false;
+            switch (type)
+            {
+                case (MessageType.SetBroadcastType):
+                    if (Owner.isServer)
+                    {
+                        // Only the IP part of "ip:port" is used to register this link with the
+                        // owner.
+                        string[] ip = RemoteEndPoint.Split(':');    //仅服务端设置广播值当判断依据
+                        Owner.SetbroadcastWork(ip[0], true);
+                        ApplyBroadcastType(buffer[3]);
+                        CreateBroadcastType();
+                        IsStopping = true;
+                        Owner.eventOnWork(this, State);
+                    }else
+                    {
+                        IsStopping = true;
+                        if(HasConnected)
+                        Owner.eventOnWork(this);
+                        else
+                        {
+                            HasConnected = true;
+                            Owner.eventOnWork(this, State);
+                        }
+                    }
+                    break;
+                case  (MessageType.GetBroadcastType):
+                    remoteBroadcastType = buffer[3];
+                    Owner.eventOnWork(this, remoteBroadcastType);
+                    break;
+                case (MessageType.SlowWarning):
+                    Owner.eventOnSendQueue(this);
+                    break;
+                case (MessageType.SetDtuCommand):
+                    IsClosedByUser = true;
+                    if (Owner.isServer)
+                    {
+                        SocketColseHandle(2);
+                    }
+                    else eventCloseMessage(buffer[3]);
+                    // After a close command no further frames are handled, so parsing stops here.
+                    return false;
+                case (MessageType.SendHeart):
+                    break;
+                case (MessageType.HaveAxData):
+                    var info = new CacheEntry()
+                    {
+                        Flags = buffer[3],
+                        Kind = buffer[4]
+                    };
+                    int totalLength = buffer[5];
+                    // A count of zero means no segments follow; the message is complete with only
+                    // its kind byte.
+                    if (totalLength > 0)
+                    {
+                        info.Segments = new List<byte>[totalLength];
+                        info.Payload[0] = buffer[6];
+                        info.Payload[1] = buffer[7];
+                    }
+                    else
+                    {
+                        // IDs of 101 and above are never acknowledged, matching the 0 to 100 range
+                        // handed out by GetNextPacketID.
+                        if (info.Flags < 101) SendCommand(MessageType.ReceiveComplete, info.Flags);
+                        var packet = new ReceiveData();
+                        packet.SetPacket(info.Kind);
+                        Owner.eventOnWork(this, packet);
+                        //completed
+                        break;
+                    }
+                    info.Timestamp = DateTime.Now;
+                    // A header with the same flags replaces any earlier entry still in the
+                    // dictionary.
+                    RegisterDictHandlerByte(info.Flags, info, 0);
+                    break;
+                case (MessageType.SPBuffer):
+                    var cBytes = RegisterDictHandlerByte(buffer[3], null, 2);
+                    if (cBytes == null) break;
+                    cBytes.Timestamp = DateTime.Now;
+                    var data = new List<byte>(buffer);
+                    // The header of receiveBufferSize bytes is stripped, leaving only the payload
+                    // of this segment.
+                    for (int i = 0; i < Owner.receiveBufferSize; i++) data.RemoveAt(0);
+                    int zhBuf = buffer[4];
+                    // Segments with no matching header or an index past the declared count are
+                    // dropped.
+                    if (cBytes.Segments == null || zhBuf >= cBytes.Segments.Length) break;
+                    cBytes.Segments[zhBuf] = data;
+                    TotalPacket(cBytes);
+                    break;
+                case (MessageType.ReceiveComplete):
+                    var nseBuff = ManagePacket(buffer[3], 1);
+                    if (nseBuff == null) break;
+                    Owner.eventOnWork(this, nseBuff.SendData.SendID);
+                    break;
+                case (MessageType.SendAbnormal):
+                    var zebyte = ManagePacket(buffer[3], 2);
+                    if (zebyte == null) break;
+                    TransmitPacket(zebyte);
+                    break;
+                default:
+                    break;
+            }
+            return true;
+        }
+
+        /// <param name="cBytes"></param>
+        private void TotalPacket(CacheEntry cBytes)
+        {
+            foreach (var list in cBytes.Segments)
+            {
+                // Reassembly waits until every segment slot is filled.
+                if (list == null) return;
+            }
+            var totalList = new List<byte>();
+            foreach (var list in cBytes.Segments)
+            {
+                totalList.AddRange(list);
+            }
+            var bytes = totalList.ToArray();
+            var testcrc16 = PacketCodec.GetCrc16(bytes);
+            totalList = null;
+            // The CRC16 from the header is compared byte by byte; a mismatch asks the sender to
+            // resend this ID.
+            if (testcrc16[0] == cBytes.Payload[0] && testcrc16[1] == cBytes.Payload[1])
+            {
+                //totlaComplet
+                if (cBytes.Flags < 101) SendCommand(MessageType.ReceiveComplete, cBytes.Flags);
+                var packet = new ReceiveData();
+                packet.SetPacket(bytes);
+                packet.SetPacket(cBytes.Kind);
+                Owner.eventOnWork(this, packet);
+            }
+            else
+            {
+                //socket resent
+                if (cBytes.Flags < 101) SendCommand(MessageType.SendAbnormal, cBytes.Flags);
+            }
+            // The entry is removed whether the check passed or failed; a resend must start again
+            // with a new header.
+            RegisterDictHandlerByte(cBytes.Flags, cBytes, 1);
+        }
+
+        #endregion
+
+        #region SendPacket
+
+        private int GetNextPacketID()
+        {
+            lock (sendPacketMap)
+            {
+                // IDs 0 to 100 are tried first; the first free one is used.
+                for (int i = 0; i < 101; i++)
+                {
+                    if (!sendPacketMap.ContainsKey((byte)i))
+                    {
+                        return i;
+                    }
+                }
+                var removewaitQueue = new List<Byte>();
+                DateTime nowtime = DateTime.Now;
+                foreach (var listQueue in sendPacketMap.Values)
+                {
+                    // With all IDs in use, packets older than SendTimeout minutes are freed and
+                    // the first freed ID is reused.
+                    if (nowtime.Subtract(listQueue.receiveTime).TotalMinutes > Owner.SendTimeout) removewaitQueue.Add(listQueue.packID);
+                }
+                if (removewaitQueue.Count > 0)
+                {
+                    foreach (var listremove in removewaitQueue)
+                    {
+                        sendPacketMap.Remove(listremove);
+                    }
+                    return removewaitQueue[0];
+                }
+                // No ID could be freed, so the owner is told the queue is full and -1 is returned.
+                Owner.eventOnSendQueue(this);
+                SysLog.WriteLog("Work", "Queue is busy");
+                return -1;
+            }
+        }
+
+        /// <summary>
+        /// Flag 0 allocates a new packet, 1 removes and returns one on acknowledgement, 2 looks one
+        /// up for resend, 3 clears all.
+        /// </summary>
+        internal SendPacket ManagePacket(byte key, int flag)
+        {
+            lock (sendPacketMap)
+            {
+                switch (flag)
+                {
+                    case 0:
+                        {
+                            if (State != SocketState.Connect)
+                            {
+                                SwapSendState(false);
+                                return null;
+                            }
+                            var broadcasrbox = GetNextPacketID();
+                            if (broadcasrbox < 0)
+                            {
+                                SwapSendState(false);
+                                return null;
+                            }
+                            var box = new SendPacket((Byte)broadcasrbox);
+                            sendPacketMap[box.packID] = box;
+                            return box;
+                        }
+                    case 1:
+                        SendPacket mod = null;
+                        if (sendPacketMap.ContainsKey(key))
+                        {
+                            mod = sendPacketMap[key];
+                            sendPacketMap.Remove(key);
+                        }
+                        return mod;
+                    case 2:
+                        if (!sendPacketMap.ContainsKey(key)) return null;
+                        return sendPacketMap[key];
+                    case 3:
+                        sendPacketMap.Clear();
+                        return null;
+                    default:
+                        return null;
+                }
+            }
+        }
+
+        #endregion
+
+        #region SendData
+
+        /// <summary>
+        ///     添加任务队列
+        /// </summary>
+        internal SendData ManageSendData(SendData data, int flag)
+        {
+            lock (Datacache)
+            {
+                switch (flag)
+                {
+                    case 0:
+                        Datacache.Clear();
+                        SwapSendState(false);
+                        break;
+                    case 1:
+                        // The old send state says whether a sender is already running; if it was
+                        // idle the data is returned so the caller starts it.
+                        bool temp5 = SwapSendState(true);
+                        Datacache.Add(data);
+                        if (temp5) break;
+                        return data;
+                    case 2:
+                        bool temp3 = SwapSendState(true);
+                        Datacache.Insert(0, data);
+                        if (temp3) break;
+                        return data;
+                    case 3:
+                        if (Datacache.Count > 0)
+                        {
+                            var re5 = Datacache[0];
+                            Datacache.RemoveAt(0);
+                            // Taking an item keeps the state busy; an empty queue sets it back to
+                            // idle.
+                            SwapSendState(true);
+                            return re5;
+                        }
+                        SwapSendState(false);
+                        break;
+                    default: break;
+                }
+            }
+            return null;
+        }
+
+
+        #endregion
+    }
+}

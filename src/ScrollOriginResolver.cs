@@ -1,0 +1,1 @@
+internal delegate float ScrollOriginResolver(bool isPull, bool isVertical, float nowOrigin);

@@ -1,0 +1,10 @@
+namespace Ax.Windows.Forms
+{
+    public enum SizeChangedMode
+    {
+        All,
+        TopDown,
+        LeftRight,
+        None,
+    }
+}
