@@ -17,6 +17,8 @@ namespace Ax.Net
         internal int BufferSize = 8 * 1024;
         //最大链接数
         protected int maxConnectCount = 2000;
+        //已销毁，停止重连
+        internal bool _QueueThreadIsDispose = false;
 
         protected List<WorkBase> WorkSocketList;
         //工作的socket，避免重复枚举链接
@@ -389,7 +391,7 @@ namespace Ax.Net
             int SendLength = 0;
             // The header chunk is eight bytes, one more than HeaderLength, and always goes first
             // in Chunks, even when Data is null. Byte 5 holds the chunk count cast to a byte.
-            // Bytes 6 and 7 come from PacketCodec.BytesAdd over the payload.
+            // Bytes 6 and 7 are PacketCodec.GetCrc16 of the payload.
             buffer = new byte[8];
             buffer[0] = 0x40;
             buffer[1] = 0x2A;
@@ -404,7 +406,7 @@ namespace Ax.Net
                 // quotient is rounded by adding 0.5 before Convert.ToInt32. With the defaults and
                 // 10000 bytes, 10000 / 8185 = 1.22, plus 0.5 gives 2 chunks.
                 breakLength = Convert.ToInt32((float)SendLength / (float)(BufferSize - HeaderLength) + 0.5f);
-                byte[] sendLengths = PacketCodec.BytesAdd(sendPacket.SendData.Data);
+                byte[] sendLengths = PacketCodec.GetCrc16(sendPacket.SendData.Data);
                 buffer[6] = sendLengths[0];
                 buffer[7] = sendLengths[1];
             }
@@ -456,6 +458,7 @@ namespace Ax.Net
         public void Dispose()
         {
             //定义销毁异步回调
+            _QueueThreadIsDispose = true;
             WorkBase[] socketWorks = SocketWorks;
             // Server works are disposed on the thread pool. Client works go through Close(false),
             // which unregisters them; iterating the snapshot keeps those removals out of this

@@ -82,7 +82,7 @@ namespace Ax.Net
                     // A bad header drops everything buffered, since there is no way to find the
                     // next frame; a server also closes the link.
                     receiveCache.Clear();
-                    if (Owner.isServer)
+                    if (Owner.IsServer)
                     {
                         IsStopping = false;
                         SocketColseHandle(1);
@@ -107,9 +107,9 @@ namespace Ax.Net
                             byte lBuf = receiveCache[5];
                             byte hBuf = receiveCache[6];
                             // The length is built as lBuf * 0xff + hBuf, not * 256, and
-                            // receiveBufferSize is added as the header size; e.g. 1, 2 with a
+                            // HeaderLength is added as the header size; e.g. 1, 2 with a
                             // header of 7 gives 264 bytes.
-                            totalLength = lBuf * 0xff + hBuf + Owner.receiveBufferSize;
+                            totalLength = lBuf * 0xff + hBuf + Owner.HeaderLength;
                         }
                         break;
                     default:
@@ -134,38 +134,38 @@ namespace Ax.Net
             switch (type)
             {
                 case (MessageType.SetBroadcastType):
-                    if (Owner.isServer)
+                    if (Owner.IsServer)
                     {
                         // Only the IP part of "ip:port" is used to register this link with the
                         // owner.
                         string[] ip = RemoteEndPoint.Split(':');    //仅服务端设置广播值当判断依据
-                        Owner.SetbroadcastWork(ip[0], true);
+                        Owner.IsAddressAllowed(ip[0], true);
                         ApplyBroadcastType(buffer[3]);
                         CreateBroadcastType();
                         IsStopping = true;
-                        Owner.eventOnWork(this, State);
+                        Owner.RaiseConnectChanged(this, State);
                     }else
                     {
                         IsStopping = true;
                         if(HasConnected)
-                        Owner.eventOnWork(this);
+                        Owner.RaiseReconnected(this);
                         else
                         {
                             HasConnected = true;
-                            Owner.eventOnWork(this, State);
+                            Owner.RaiseConnectChanged(this, State);
                         }
                     }
                     break;
                 case  (MessageType.GetBroadcastType):
                     remoteBroadcastType = buffer[3];
-                    Owner.eventOnWork(this, remoteBroadcastType);
+                    Owner.RaiseBroadcastTypeChanged(this, remoteBroadcastType);
                     break;
                 case (MessageType.SlowWarning):
-                    Owner.eventOnSendQueue(this);
+                    Owner.RaiseNetSlow(this);
                     break;
                 case (MessageType.SetDtuCommand):
                     IsClosedByUser = true;
-                    if (Owner.isServer)
+                    if (Owner.IsServer)
                     {
                         SocketColseHandle(2);
                     }
@@ -195,8 +195,8 @@ namespace Ax.Net
                         // handed out by GetNextPacketID.
                         if (info.Flags < 101) SendCommand(MessageType.ReceiveComplete, info.Flags);
                         var packet = new ReceiveData();
-                        packet.SetPacket(info.Kind);
-                        Owner.eventOnWork(this, packet);
+                        packet.SetMark(info.Kind);
+                        Owner.RaiseReceive(this, packet);
                         //completed
                         break;
                     }
@@ -210,9 +210,9 @@ namespace Ax.Net
                     if (cBytes == null) break;
                     cBytes.Timestamp = DateTime.Now;
                     var data = new List<byte>(buffer);
-                    // The header of receiveBufferSize bytes is stripped, leaving only the payload
+                    // The header of HeaderLength bytes is stripped, leaving only the payload
                     // of this segment.
-                    for (int i = 0; i < Owner.receiveBufferSize; i++) data.RemoveAt(0);
+                    for (int i = 0; i < Owner.HeaderLength; i++) data.RemoveAt(0);
                     int zhBuf = buffer[4];
                     // Segments with no matching header or an index past the declared count are
                     // dropped.
@@ -223,7 +223,7 @@ namespace Ax.Net
                 case (MessageType.ReceiveComplete):
                     var nseBuff = ManagePacket(buffer[3], 1);
                     if (nseBuff == null) break;
-                    Owner.eventOnWork(this, nseBuff.SendData.SendID);
+                    Owner.RaiseSendOver(this, nseBuff.SendData.SendID);
                     break;
                 case (MessageType.SendAbnormal):
                     var zebyte = ManagePacket(buffer[3], 2);
@@ -259,9 +259,9 @@ namespace Ax.Net
                 //totlaComplet
                 if (cBytes.Flags < 101) SendCommand(MessageType.ReceiveComplete, cBytes.Flags);
                 var packet = new ReceiveData();
-                packet.SetPacket(bytes);
-                packet.SetPacket(cBytes.Kind);
-                Owner.eventOnWork(this, packet);
+                packet.SetData(bytes);
+                packet.SetMark(cBytes.Kind);
+                Owner.RaiseReceive(this, packet);
             }
             else
             {
@@ -295,7 +295,7 @@ namespace Ax.Net
                 {
                     // With all IDs in use, packets older than SendTimeout minutes are freed and
                     // the first freed ID is reused.
-                    if (nowtime.Subtract(listQueue.receiveTime).TotalMinutes > Owner.SendTimeout) removewaitQueue.Add(listQueue.packID);
+                    if (nowtime.Subtract(listQueue.CreatedAt).TotalMinutes > Owner.SendTimeout) removewaitQueue.Add(listQueue.Id);
                 }
                 if (removewaitQueue.Count > 0)
                 {
@@ -306,7 +306,7 @@ namespace Ax.Net
                     return removewaitQueue[0];
                 }
                 // No ID could be freed, so the owner is told the queue is full and -1 is returned.
-                Owner.eventOnSendQueue(this);
+                Owner.RaiseNetSlow(this);
                 SysLog.WriteLog("Work", "Queue is busy");
                 return -1;
             }
@@ -336,7 +336,7 @@ namespace Ax.Net
                                 return null;
                             }
                             var box = new SendPacket((Byte)broadcasrbox);
-                            sendPacketMap[box.packID] = box;
+                            sendPacketMap[box.Id] = box;
                             return box;
                         }
                     case 1:

@@ -48,7 +48,7 @@ namespace Ax.Net
             sendPacketMap = new Dictionary<byte, SendPacket>();
             receiveBufDict = new Dictionary<Byte, CacheEntry>();
             pendingPackets = new Queue<SendPacket>();
-            receiveBuf = new byte[Owner.receiveBufferSizeByte];
+            receiveBuf = new byte[Owner.BufferSize];
             receiveCache = new List<byte>();
         }
 
@@ -63,7 +63,7 @@ namespace Ax.Net
             // Accepted sockets are already connected, so the state is set to Connect at once and
             // no connect handshake is started here.
             ClientSocket = socket;
-            ClientSocket.ReceiveBufferSize = Owner.receiveBufferSizeByte;
+            ClientSocket.ReceiveBufferSize = Owner.BufferSize;
             SetState(SocketState.Connect);
         }
 
@@ -142,13 +142,13 @@ namespace Ax.Net
             if (endPoint == null)
             {
                 SetState(SocketState.Failure);
-                Owner.eventOnWork(this, SocketState.Failure);
+                Owner.RaiseConnectChanged(this, SocketState.Failure);
             }
             else
             {
                 CreateSocket();
                 SetState(SocketState.Connecting);
-                Owner.eventOnWork(this, State);
+                Owner.RaiseConnectChanged(this, State);
                 SetRemoteEndPoint(endPoint.ToString());
                 // The new socket is created before BeginConnect because the previous one was
                 // closed by Dispose.
@@ -165,7 +165,7 @@ namespace Ax.Net
             // Queued buffers are dropped first so the close command is not stuck behind pending
             // data.
             OnSendCache(null, true);
-            if (Owner.isServer)
+            if (Owner.IsServer)
             {
                 SendCommand(MessageType.SetDtuCommand, tag);
                 // The pause gives the close command time to leave before the socket is torn down.
@@ -183,7 +183,7 @@ namespace Ax.Net
                     Thread.Sleep(300);
                 }
                 if (AbnormalDisabled)
-                    Owner.eventOnWork(this, false);
+                    Owner.RegisterWork(this, false);
             }
         }
 
@@ -214,7 +214,7 @@ namespace Ax.Net
                 receiveCache.Clear();
             }
             IsSending = false;
-            if (!Owner.isServer || Tag == null) return;
+            if (!Owner.IsServer || Tag == null) return;
             Tag.Dispose();
         }
 
@@ -278,7 +278,7 @@ namespace Ax.Net
             // was idle and the owner is signalled to start sending.
             var data = ManageSendData(sendData, isPriority ? 2 : 1);
             if (data != null)
-                ThreadPool.QueueUserWorkItem(new WaitCallback(Owner.eventOnWork), this);
+                ThreadPool.QueueUserWorkItem(new WaitCallback(Owner.ProcessSendQueue), this);
             return true;
         }
 
@@ -300,8 +300,8 @@ namespace Ax.Net
         {
             // The send time is stamped here so GetNextPacketID can later free IDs whose
             // acknowledgement has taken longer than SendTimeout minutes.
-            packet.receiveTime = DateTime.Now;
-            OnSendCache(packet.Buffers, false);
+            packet.CreatedAt = DateTime.Now;
+            OnSendCache(packet.Chunks, false);
         }
 
         private void SendPacketCore(byte[] data)
@@ -441,7 +441,7 @@ namespace Ax.Net
                     if (!SlowWarning)
                     {
                         SlowWarning = true;
-                        if (Owner.isServer)
+                        if (Owner.IsServer)
                             OnSendData(BuildCommand(MessageType.SlowWarning, 0), false);
                     }
                     IsSending = false;
@@ -452,7 +452,7 @@ namespace Ax.Net
                 {
                     // A write is already running, so the owner is only notified instead of
                     // starting a second one.
-                    ThreadPool.QueueUserWorkItem(new WaitCallback(Owner.eventOnWork), this);
+                    ThreadPool.QueueUserWorkItem(new WaitCallback(Owner.ProcessSendQueue), this);
                     return;
                 }
                 IsSending = true;
@@ -463,7 +463,7 @@ namespace Ax.Net
                 // Queue empty: the sending flag is cleared and the owner is told it can hand over
                 // more work.
                 IsSending = false;
-                ThreadPool.QueueUserWorkItem(new WaitCallback(Owner.eventOnWork), this);
+                ThreadPool.QueueUserWorkItem(new WaitCallback(Owner.ProcessSendQueue), this);
             }
             else
             {

@@ -316,7 +316,7 @@ namespace Ax.Net
             // ClientSocket so that a fresh socket is made after a failure.
             if (this.ClientSocket != null) return;
             ClientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            ClientSocket.ReceiveBufferSize = Owner._ReceiveBufferSize;
+            ClientSocket.ReceiveBufferSize = Owner.BufferSize;
         }//CreateSocket
         #region Socket连接
 
@@ -324,7 +324,7 @@ namespace Ax.Net
         {
             try
             {
-                // Any failure here, including a failed start of receive or a rejected JoinQueue,
+                // Any failure here, including a failed start of receive or a rejected RegisterWork,
                 // hands off to Reconnection on the thread pool. That keeps the retry off this I/O
                 // callback thread.
                 ClientSocket.EndConnect(ar);
@@ -345,7 +345,7 @@ namespace Ax.Net
 
             // The order matters. The address is marked valid only after receiving has started, the
             // owner has accepted the work, and OnConnectCallback has run.
-            result = this.Owner.JoinQueue(this, true);
+            result = this.Owner.RegisterWork(this, true);
             if (!result)
             {
                 ThreadPool.QueueUserWorkItem(this.Reconnection);
@@ -373,7 +373,7 @@ namespace Ax.Net
             if (ep == null)
             {
                 SetState(SocketState.Failure);
-                Owner.JoinQueue(this, State);
+                Owner.RaiseConnectChanged(this, State);
             }
             else
             {
@@ -613,10 +613,9 @@ namespace Ax.Net
         /// <remarks>处理Socket异常，连接关闭，心跳异常，发送异常，接收异常</remarks>
         protected void SocketColseHandle(int handle)
         {
-            // Close handling is passed to the owner's queue instead of being done on this callback
-            // thread. The handle value says which kind of close it is, and the calls shown here
-            // always pass 1.
-            Owner.JoinQueue(this, handle);
+            // Close handling is passed to the owner's CloseWork. The handle value says which kind
+            // of close it is: 0 failure, 1 closed by the other end, anything else a local close.
+            Owner.CloseWork(this, handle);
         }//Socket连接关闭处理
 
         /// <summary>

@@ -1,0 +1,6 @@
+namespace Ax.ProjectManage
+{
+    public class ProjectItem
+    {
+    }
+}
