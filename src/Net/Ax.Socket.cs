@@ -115,7 +115,7 @@ namespace Ax.Net
                     return;
                 }
 
-                SocketWork work = new SocketWork(this, tmpClient);
+                WorkBase work = CreateWork(tmpClient);
                 work.SetRemoteEndPoint(ep);
                 // Receiving starts before registration. If RegisterWork refuses the work, no
                 // connect event is raised.
@@ -124,12 +124,24 @@ namespace Ax.Net
                 //通过无误加后。
                 //1.开始接收数据。2.激活连接完成事件。
                 if (eventResult == false) { return; }
-                // Set true only after registration; the send, broadcast and receive paths skip the
-                // work until then.
-                work.IsStopping = true;
-                //激活连接事件
-                RaiseConnectChanged(work, work.State);
+                OnAccepted(work);
             }
+        }
+
+        //为接受的Socket创建工作对象
+        internal virtual WorkBase CreateWork(Socket socket)
+        {
+            return new SocketWork(this, socket);
+        }
+
+        //注册成功后激活连接
+        internal virtual void OnAccepted(WorkBase work)
+        {
+            // Set true only after registration; the send, broadcast and receive paths skip the
+            // work until then.
+            work.IsStopping = true;
+            //激活连接事件
+            RaiseConnectChanged(work, work.State);
         }
 
         /// <summary>

@@ -320,12 +320,12 @@ namespace Ax.Net
                     return;
                 }
 
-                // Type 0x00 takes its packet from ManagePacket, and a null result drops this send.
-                // Any other type gets a new packet with the next SendID.
+                // Type 0x00 takes its packet from ManagePacket, and a null result drops this send
+                // with SendFailure. Any other type gets a new packet with the next SendID.
                 if (sendData.BroadcastType == 0x00)
                 {
                     sendPacket = work.ManagePacket((byte)0x00, 0);
-                    if (sendPacket == null) { return; }
+                    if (sendPacket == null) { RaiseSendFailure(work, sendData); return; }
                 }
                 else
                 {

@@ -142,6 +142,8 @@ namespace Ax.Net
                         Owner.IsAddressAllowed(ip[0], true);
                         ApplyBroadcastType(buffer[3]);
                         CreateBroadcastType();
+                        //应答握手，客户端收到后才完成连接
+                        SendCommand(MessageType.SetBroadcastType, BroadcastType);
                         IsStopping = true;
                         Owner.RaiseConnectChanged(this, State);
                     }else
@@ -169,7 +171,12 @@ namespace Ax.Net
                     {
                         SocketColseHandle(2);
                     }
-                    else eventCloseMessage(buffer[3]);
+                    else
+                    {
+                        eventCloseMessage(buffer[3]);
+                        //服务端已关闭链接，客户端随之关闭
+                        SocketColseHandle(1);
+                    }
                     // After a close command no further frames are handled, so parsing stops here.
                     return false;
                 case (MessageType.SendHeart):
