@@ -54,7 +54,7 @@ namespace Ax.DB
 			{
 				this._dataType = value;
 				// Changing the type re-parses the stored connection string for the new provider.
-				this.SetConnString(this._connStr);
+				this._fileName = this.SetConnString(this._connStr);
 			}
 		}
 		private string _fileName = string.Empty;
@@ -82,7 +82,7 @@ namespace Ax.DB
 			set
 			{
 				this._onlyExport = value;
-				this.SetConnString(this._connStr);
+				this._fileName = this.SetConnString(this._connStr);
 			}
 		}
 
@@ -1653,8 +1653,8 @@ namespace Ax.DB
 
 			if (dtParameters.Rows.Count == 0)
 				return null;
-			// Removes the two-character leading separator added before the first field name.
-			filter = filter.Remove(0, 2);
+			// Removes the one-character leading separator added before the first field name.
+			filter = filter.Remove(0, 1);
 			string editTableInfoSql = null;
 			// The query returns no rows and is used only to read each column's type from the
 			// target table.
