@@ -19,9 +19,9 @@ namespace Ax.Net
         //每次都创建新的Socket进行绑定和监听，失败返回false
         internal bool Start(int backlog)
         {
+            socket = new Socket(endPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
             try
             {
-                socket = new Socket(endPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                 socket.Bind(endPoint);
                 socket.Listen(backlog);
                 return true;

@@ -27,6 +27,7 @@ namespace Ax.Tests
 
         public void Dispose()
         {
+            foreach (TcpWorkClient net in clients) net.Dispose();
             server.Dispose();
         }
 
@@ -78,12 +79,15 @@ namespace Ax.Tests
             Assert.Equal("over up", Take(events));
 
             var serverEvents = new BlockingCollection<string>();
+            var clientReceived = new BlockingCollection<ReceiveData>();
             server.SendOver += (w, id) => serverEvents.Add(id);
-            byte[] back = Payload(9000);
+            c.net.Receiveed += (w, d) => clientReceived.Add(d);
+            byte[] back = Payload(20001);
             Assert.True(c.serverSide.SendPacket("down", 9, back));
             got = Take(c.received);
             Assert.Equal(9, got.Mark);
             Assert.Equal(back, got.Data);
+            Assert.Same(got, Take(clientReceived));
             Assert.Equal("down", Take(serverEvents));
         }
 
