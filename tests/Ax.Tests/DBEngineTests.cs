@@ -18,12 +18,12 @@ namespace Ax.Tests
     public sealed class SqlServerFixture : IDisposable
     {
         readonly Process process;
+        readonly string db = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".db");
         public readonly string ConnectionString;
 
         public SqlServerFixture()
         {
             int port = FreePort();
-            string db = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".db");
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SqlServerStub.exe");
             process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + port + " \"" + db + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
             process.StandardOutput.ReadLine();
@@ -40,6 +40,8 @@ namespace Ax.Tests
         public void Dispose()
         {
             process.Kill();
+            process.WaitForExit();
+            foreach (string suffix in new[] { "", "-wal", "-shm" }) File.Delete(db + suffix);
         }
     }
 
