@@ -1377,12 +1377,13 @@ namespace Ax.DB
 				Monitor.Enter(this._dbContexts);
 				try
 				{
-					// Polls in 100 ms steps while more than _maxCount sessions are live. The wait
-					// ends with false as soon as Dispose has set disposed, so shutdown does not
-					// hang here.
+					// Polls in 100 ms steps while more than _maxCount sessions are live, releasing
+					// the lock while it waits so the idle watchers can destroy their sessions. The
+					// wait ends with false as soon as Dispose has set disposed, so shutdown does
+					// not hang here.
 					while (this._dbContexts.Count > this._maxCount)
 					{
-						Thread.CurrentThread.Join(100);
+						Monitor.Wait(this._dbContexts, 100);
 						if (this.disposed)
 							return false;
 					}

@@ -2,9 +2,10 @@
 // 127.0.0.1, answers the part of TDS that Mono's SqlClient uses for DBEngine (PRELOGIN without
 // encryption, LOGIN7, SQL batches, RPC sp_executesql with input and output parameters,
 // transaction-manager requests, attention) and runs every statement on SQLite through
-// Mono.Data.Sqlite. Only the T-SQL that DBEngine's own SQL-branch statements use is translated:
-// `top n`, `select @p = @@IDENTITY` and the sysobjects/syscomments catalogue (views over
-// sqlite_master). Statements a caller writes pass through as they are.
+// Mono.Data.Sqlite. Only a little T-SQL is translated: `top n`, an assignment select ending a batch
+// (`select @a = <expr>[, @b = <expr>...] [from ...]`, with `@@IDENTITY` as last_insert_rowid()),
+// and the sysobjects/syscomments catalogue (views over sqlite_master). Other statements pass
+// through as they are.
 //
 // Usage: mono SqlServerStub.exe PORT DATABASE_FILE
 using System;
@@ -93,7 +94,10 @@ namespace SqlServerStub
         // Latin1_General, case-insensitive, code page 1252.
         private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
         private static readonly Regex Top = new Regex(@"^\s*select\s+top\s+(\d+)\s+(.*?)\s*;?\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-        private static readonly Regex Identity = new Regex(@";?\s*select\s+@(\w+)\s*=\s*@@IDENTITY\s*;?\s*$", RegexOptions.IgnoreCase);
+        // A batch's last statement when it is an assignment select.
+        private static readonly Regex Assign = new Regex(@"(?:^|;)\s*(select\s+@\w+\s*=[^;]*?)\s*;?\s*$", RegexOptions.IgnoreCase);
+        private static readonly Regex Target = new Regex(@"(select\s+|,\s*)(@\w+)\s*=\s*", RegexOptions.IgnoreCase);
+        private static readonly Regex AtIdentity = new Regex(@"@@IDENTITY", RegexOptions.IgnoreCase);
         private static readonly Encoding Ansi = GetAnsi();
 
         private readonly TcpClient client;
@@ -366,11 +370,15 @@ namespace SqlServerStub
         private void Execute(TokenWriter w, string sql, List<Param> parameters, bool rpc)
         {
             int doneToken = rpc ? TokenDoneInProc : TokenDone;
-            string identity = null;
-            Match match = Identity.Match(sql);
+            // An assignment select runs after the rest of the batch as a plain select, returns no
+            // rows, and sets each named parameter from the last row it yields.
+            var targets = new List<string>();
+            string assign = null;
+            Match match = Assign.Match(sql);
             if (match.Success)
             {
-                identity = "@" + match.Groups[1].Value;
+                assign = Target.Replace(match.Groups[1].Value, t => { targets.Add(t.Groups[2].Value); return t.Groups[1].Value; });
+                assign = AtIdentity.Replace(assign, "last_insert_rowid()");
                 sql = sql.Substring(0, match.Index);
             }
             match = Top.Match(sql);
@@ -378,14 +386,11 @@ namespace SqlServerStub
                 sql = "select " + match.Groups[2].Value + " limit " + match.Groups[1].Value;
 
             var results = new TokenWriter();
-            int affected;
+            int affected = -1;
             try
             {
-                using (var cmd = conn.CreateCommand())
-                {
-                    cmd.CommandText = sql;
-                    foreach (Param p in parameters)
-                        cmd.Parameters.Add(new SqliteParameter(p.Name, ToSqlite(p.Value)));
+                if (sql.Trim().Length > 0)
+                    using (SqliteCommand cmd = Command(sql, parameters))
                     using (SqliteDataReader reader = cmd.ExecuteReader())
                     {
                         do
@@ -396,18 +401,14 @@ namespace SqlServerStub
                         while (reader.NextResult());
                         affected = reader.RecordsAffected;
                     }
-                }
-                if (identity != null)
-                {
-                    using (var cmd = conn.CreateCommand())
-                    {
-                        cmd.CommandText = "select last_insert_rowid()";
-                        object id = cmd.ExecuteScalar();
-                        foreach (Param p in parameters)
-                            if (string.Equals(p.Name, identity, StringComparison.OrdinalIgnoreCase))
-                                p.Value = id;
-                    }
-                }
+                if (assign != null)
+                    using (SqliteCommand cmd = Command(assign, parameters))
+                    using (SqliteDataReader reader = cmd.ExecuteReader())
+                        while (reader.Read())
+                            for (int i = 0; i < targets.Count; i++)
+                                foreach (Param p in parameters)
+                                    if (string.Equals(p.Name, targets[i], StringComparison.OrdinalIgnoreCase))
+                                        p.Value = reader.GetValue(i);
             }
             catch (Exception ex)
             {
@@ -439,6 +440,15 @@ namespace SqlServerStub
                 WriteValue(w, p);
             }
             w.Done(TokenDoneProc, DoneFinal, 0, 0);
+        }
+
+        private SqliteCommand Command(string sql, List<Param> parameters)
+        {
+            SqliteCommand cmd = conn.CreateCommand();
+            cmd.CommandText = sql;
+            foreach (Param p in parameters)
+                cmd.Parameters.Add(new SqliteParameter(p.Name, ToSqlite(p.Value)));
+            return cmd;
         }
 
         private static void Error(TokenWriter w, string message)

@@ -65,10 +65,12 @@ namespace Ax.Tests
     public class DBEngineTests : IClassFixture<SqlServerFixture>
     {
         readonly DBEngine db;
+        readonly string connectionString;
         readonly List<string> errors = new List<string>();
 
         public DBEngineTests(SqlServerFixture server)
         {
+            connectionString = server.ConnectionString;
             db = new DBEngine { ConnectionString = server.ConnectionString };
             db.Error += (title, info, terminating) => { lock (errors) errors.Add(title + ": " + info); };
         }
@@ -288,6 +290,22 @@ namespace Ax.Tests
             db.Dispose();
             Thread.Sleep(500);
             Assert.False(db.TryConnection());
+        }
+
+        [Fact]
+        public void PooledWaitEndsOnceIdleSessionsClose()
+        {
+            // Max Pool Size=10 caps the live sessions below 11, so the last threads wait for idle ones to close.
+            var pooled = new DBEngine { ConnectionString = connectionString.Replace("Pooling=false", "Max Pool Size=10") };
+            int done = 0;
+            var threads = new List<Thread>();
+            for (int i = 0; i < 11; i++)
+                threads.Add(new Thread(() => { if (pooled.GetDataTable("select 1") != null) Interlocked.Increment(ref done); }));
+            threads.ForEach(t => t.Start());
+            DateTime deadline = DateTime.Now.AddSeconds(20);
+            threads.ForEach(t => t.Join(deadline - DateTime.Now > TimeSpan.Zero ? deadline - DateTime.Now : TimeSpan.Zero));
+            Assert.Equal(11, done);
+            pooled.Dispose();
         }
     }
 
