@@ -269,11 +269,8 @@ namespace SqlServerStub
 
         private void Exec(string sql)
         {
-            using (var cmd = conn.CreateCommand())
-            {
-                cmd.CommandText = sql;
+            using (SqliteCommand cmd = Command(sql, new List<Param>()))
                 cmd.ExecuteNonQuery();
-            }
         }
 
         #endregion

@@ -34,10 +34,10 @@ namespace Ax.Tests
         {
             public readonly List<string> Calls = new List<string>();
             public TestBorder(AxForm main) : base(main) { }
-            public void Shown() { OnShown(EventArgs.Empty); }
-            public void Move(int x, int y) { OnMouseMove(new MouseEventArgs(MouseButtons.None, 0, x, y, 0)); }
+            public void RaiseShown() { OnShown(EventArgs.Empty); }
+            public void MouseAt(int x, int y) { OnMouseMove(new MouseEventArgs(MouseButtons.None, 0, x, y, 0)); }
             public void Press() { OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, 1, 1, 0)); }
-            public void Paint(Graphics g) { OnDraw(g); }
+            public void PaintTo(Graphics g) { OnDraw(g); }
             protected override void OnBeginChangeFormSize() { Calls.Add("begin size"); base.OnBeginChangeFormSize(); }
             protected override void OnOverChangeFormSize() { Calls.Add("over size"); base.OnOverChangeFormSize(); }
         }
@@ -117,7 +117,7 @@ namespace Ax.Tests
                 border.Bounds = new Rectangle(50, 60, 519, 419);
                 Assert.Equal(new Rectangle(60, 70, 500, 400), main.Bounds);
 
-                border.Shown();
+                border.RaiseShown();
                 Assert.True(border.TopMost);
                 Assert.Equal("Main", border.Text);
                 Assert.Equal(new Size(220, 170), border.MinimumSize);
@@ -135,32 +135,32 @@ namespace Ax.Tests
             using (var border = new TestBorder(main) { Padding = new Padding(10) })
             {
                 border.Size = new Size(300, 200);
-                border.Move(150, 100);
+                border.MouseAt(150, 100);
                 Assert.Equal(Cursors.Default, border.Cursor);
                 border.Press();
                 Assert.Empty(border.Calls);
 
-                border.Move(2, 2);
+                border.MouseAt(2, 2);
                 Assert.Equal(Cursors.SizeNWSE, border.Cursor);
-                border.Move(298, 2);
+                border.MouseAt(298, 2);
                 Assert.Equal(Cursors.SizeNESW, border.Cursor);
-                border.Move(150, 198);
+                border.MouseAt(150, 198);
                 Assert.Equal(Cursors.SizeNS, border.Cursor);
                 border.Press();
                 Assert.Equal(new[] { "begin size", "over size" }, border.Calls);
 
                 border.SizeChangedMode = SizeChangedMode.TopDown;
-                border.Move(2, 100);
+                border.MouseAt(2, 100);
                 Assert.Equal(Cursors.Default, border.Cursor);
-                border.Move(2, 2);
+                border.MouseAt(2, 2);
                 Assert.Equal(Cursors.SizeNS, border.Cursor);
 
                 border.SizeChangedMode = SizeChangedMode.LeftRight;
-                border.Move(298, 100);
+                border.MouseAt(298, 100);
                 Assert.Equal(Cursors.SizeWE, border.Cursor);
 
                 border.SizeChangedMode = SizeChangedMode.None;
-                border.Move(2, 2);
+                border.MouseAt(2, 2);
                 Assert.Equal(Cursors.SizeWE, border.Cursor);
             }
         }
@@ -174,7 +174,7 @@ namespace Ax.Tests
                 border.Size = new Size(120, 100);
                 using (var bmp = new Bitmap(border.Width, border.Height))
                 {
-                    using (Graphics g = Graphics.FromImage(bmp)) border.Paint(g);
+                    using (Graphics g = Graphics.FromImage(bmp)) border.PaintTo(g);
                     int inner = bmp.GetPixel(60, 9).A, outer = bmp.GetPixel(60, 0).A;
                     Assert.InRange(inner, 150, 200);
                     Assert.InRange(outer, 0, 30);
@@ -183,7 +183,7 @@ namespace Ax.Tests
                 border.BorderColor = Color.Red;
                 using (var bmp = new Bitmap(border.Width, border.Height))
                 {
-                    using (Graphics g = Graphics.FromImage(bmp)) border.Paint(g);
+                    using (Graphics g = Graphics.FromImage(bmp)) border.PaintTo(g);
                     Assert.Equal(Color.Red.ToArgb(), bmp.GetPixel(60, 10).ToArgb());
                 }
             }

@@ -148,7 +148,7 @@ namespace Ax.Tests
             c.net.Reconnected += w => reconnected.Add(w);
             c.serverSide.Dispose();
             Assert.Same(c.work, Take(reconnected, 45));
-            TcpWork again = Take(serverWorks);
+            Take(serverWorks);
             Assert.True(c.work.SendPacket("after", 1, new byte[] { 5 }));
             Assert.Equal(new byte[] { 5 }, Take(serverReceived).Data);
         }
