@@ -53,7 +53,7 @@ internal static class ShellInterop
         int SaveCompleted([MarshalAs(UnmanagedType.LPWStr)] string pszFileName);
 
         [MethodImpl(MethodImplOptions.PreserveSig)]
-        int GetCurFile([Out(), MarshalAs(UnmanagedType.LPWStr)] StringBuilder pszIconPath);
+        int GetCurFile([MarshalAs(UnmanagedType.LPWStr)] out string ppszFileName);
     }
 
     [ComImport(), Guid("000214F9-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]

@@ -11,6 +11,7 @@ namespace Ax
         private string encryptKey;
         private System.Xml.XmlDocument? xml;
         private string xmlPath = string.Empty;
+        private readonly object syncRoot = new object();
 
         public XmlDocument()
         {
@@ -145,7 +146,7 @@ namespace Ax
 
         private bool CreateXmlDocument(bool isRead)
         {
-            lock (xmlPath)
+            lock (syncRoot)
             {
                 if (isRead)
                 {
@@ -193,7 +194,7 @@ namespace Ax
                     }
                     catch
                     {
-
+                        return false;
                     }
                     memoryStream.Dispose();
                 }

@@ -252,6 +252,7 @@ namespace Ax.Tools
                     new Rectangle(0, 0, bmp.Width, bmp.Height), // bounds
                     0, 0, bmp.Width, bmp.Height,   // selection
                     GraphicsUnit.Pixel, imgAttributes);
+            imgAttributes.Dispose();
             return dstBmp;
         }
 
@@ -327,6 +328,7 @@ namespace Ax.Tools
             g.Clear(Color.White);
             g.DrawImage(img, rect);
             g.ResetTransform();
+            g.Dispose();
 
             img.Dispose();
             return tmp;
@@ -450,7 +452,7 @@ namespace Ax.Tools
             BinaryFormatter bf = new BinaryFormatter();
             MemoryStream ms = new MemoryStream();
             bf.Serialize(ms, obj);
-            byte[] bytes = ms.GetBuffer();
+            byte[] bytes = ms.ToArray();
             ms.Close();
             ms.Dispose();
             return bytes;
@@ -515,6 +517,7 @@ namespace Ax.Tools
             cp.TreatWarningsAsErrors = false; 						// 编译器检测到警告时不视为错误
             cp.GenerateInMemory = true; 							 // 是否在内存中生成输出
             CompilerResults cr = cmlr.CompileAssemblyFromSource(cp, new string[] { code });
+            cmlr.Dispose();
             errors = cr.Errors;
             if (errors.HasErrors) return null;
             return cr.CompiledAssembly;
@@ -557,6 +560,7 @@ namespace Ax.Tools
             if (at != null)
             {
                 ToolboxBitmapAttribute toolbox = (ToolboxBitmapAttribute)at[typeof(ToolboxBitmapAttribute)];
+                img.Dispose();
                 img = toolbox.GetImage(t);
             }
             return img;

@@ -3,7 +3,9 @@ using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.IO;
 using System.Reflection;
+using System.Runtime.Serialization.Formatters.Binary;
 using Ax.Tools;
 using Xunit;
 
@@ -58,6 +60,10 @@ namespace Ax.Tests
             var list = new List<string> { "a", "b" };
             var back = (List<string>)Serializer.Deserialize(Serializer.Serialize(list));
             Assert.Equal(list, back);
+            // 只返回写入的字节，不带缓冲区的空余部分
+            var written = new MemoryStream();
+            new BinaryFormatter().Serialize(written, list);
+            Assert.Equal(written.ToArray(), Serializer.SerializeObject(list));
             Assert.Null(Serializer.Deserialize(new byte[] { 1, 2, 3 }));
             Assert.Null(Serializer.Serialize(null));
         }

@@ -62,6 +62,12 @@ namespace Ax.Tests
             // 旧密钥不符时不更换密钥
             wrong.SetEncrypt("bad", "secret");
             Assert.False(wrong.ContainsNode("/root/x"));
+
+            // 写入失败时不报告成功
+            var lost = new Ax.XmlDocument { XmlPath = Path.Combine(path + ".none", "x.xml") };
+            lost.SetEncrypt(null, "secret");
+            Assert.True(lost.LoadXml("<root />"));
+            Assert.False(lost.Save());
         }
     }
 }
