@@ -97,7 +97,7 @@ namespace Ax.Net
             {
                 // Over the limit, the new socket is closed and no work is created.
                 SysLog.WriteLog("TCP连接过载", string.Empty);
-                tmpClient.Close();
+                tmpClient?.Close();
                 return;
             }
             if (tmpClient != null)

@@ -68,7 +68,7 @@ namespace Ax.Net
             {
                 if (workUpdate)
                 {
-                    lock (WorkSocketList) { workClient = WorkSocketList.ToArray(); workUpdate = false; }
+                    lock (objectWorks) { workClient = WorkSocketList.ToArray(); workUpdate = false; }
                 }
                 return workClient;
             }
@@ -237,14 +237,15 @@ namespace Ax.Net
             {
                 // Only one thread drains the broadcast queue at a time. A caller that finds the
                 // flag set returns at once and leaves its queued item to the thread already
-                // draining.
+                // draining, which looks at the queue once more after clearing the flag.
                 lock (sendDataListlocker)
                 {
                     if (sendDataListState == true) { return; }
                     sendDataListState = true;
                 }
                 SendDataTimerCallBack();
-                sendDataListState = false;
+                lock (sendDataListlocker) { sendDataListState = false; }
+                if (sendDataQueue.Count > 0) { ProcessSendQueue(null); }
             }
             else
             {
@@ -403,9 +404,9 @@ namespace Ax.Net
             {
                 SendLength = sendPacket.SendData.Data.Length;
                 // Chunk count: each chunk carries BufferSize - HeaderLength payload bytes, and the
-                // quotient is rounded by adding 0.5 before Convert.ToInt32. With the defaults and
-                // 10000 bytes, 10000 / 8185 = 1.22, plus 0.5 gives 2 chunks.
-                breakLength = Convert.ToInt32((float)SendLength / (float)(BufferSize - HeaderLength) + 0.5f);
+                // quotient is rounded up. With the defaults, 10000 / 8185 = 1.22 gives 2 chunks and
+                // 8185 bytes give 1.
+                breakLength = (int)Math.Ceiling((double)SendLength / (BufferSize - HeaderLength));
                 byte[] sendLengths = PacketCodec.GetCrc16(sendPacket.SendData.Data);
                 buffer[6] = sendLengths[0];
                 buffer[7] = sendLengths[1];
@@ -521,12 +522,13 @@ namespace Ax.Net
             // subscribed. The shared handler runs later on the thread pool, so its order relative
             // to other events is not fixed.
             work.RaiseConnectChanged(state);
-            if (connectChanged == null) { return; }
+            ConnectChangedEventHandler handler = connectChanged;
+            if (handler == null) { return; }
             //处于异步回调
             ThreadPool.QueueUserWorkItem(delegate(object obj)
             {
                 object[] objs = (object[])obj;
-                connectChanged((WorkBase)objs[0], (SocketState)objs[1]);
+                handler((WorkBase)objs[0], (SocketState)objs[1]);
             }, new object[] { work, state });
         }
 
@@ -563,9 +565,10 @@ namespace Ax.Net
 
         internal void RaiseReconnected(WorkBase work)
         {
-            if (reconnected == null) { return; }
+            ReconnectedEventHandler handler = reconnected;
+            if (handler == null) { return; }
             //处于异步回调
-            ThreadPool.QueueUserWorkItem(delegate(Object obj) { reconnected((TcpWork)obj); }, work);
+            ThreadPool.QueueUserWorkItem(delegate(Object obj) { handler((TcpWork)obj); }, work);
         }
 
         //发送开始
@@ -601,12 +604,13 @@ namespace Ax.Net
 
         protected void OnSendBegin(WorkBase workBase, string sendID)
         {
-            if (sendBegin == null) { return; }
+            SendBeginEventHandler handler = sendBegin;
+            if (handler == null) { return; }
             //处于异步回调
             ThreadPool.QueueUserWorkItem(delegate(object obj)
             {
                 object[] objs = (object[])obj;
-                sendBegin((TcpWork)objs[0], objs[1].ToString());
+                handler((TcpWork)objs[0], objs[1].ToString());
             }, new object[] { workBase, sendID });
         }
 
@@ -643,12 +647,13 @@ namespace Ax.Net
 
         internal void RaiseSendOver(WorkBase work, string sendId)
         {
-            if (sendOver == null) { return; }
+            SendOverEventHandler handler = sendOver;
+            if (handler == null) { return; }
             //处于异步回调
             ThreadPool.QueueUserWorkItem(delegate(object obj)
             {
                 object[] objs = (object[])obj;
-                sendOver((TcpWork)objs[0], objs[1].ToString());
+                handler((TcpWork)objs[0], objs[1].ToString());
             }, new object[] { work, sendId });
         }
 
@@ -685,12 +690,13 @@ namespace Ax.Net
 
         internal void RaiseSendFailure(WorkBase work, SendData sendData)
         {
-            if (sendFailure == null) { return; }
+            SendFailureEventHandler handler = sendFailure;
+            if (handler == null) { return; }
             //处于异步回调
             ThreadPool.QueueUserWorkItem(delegate(object obj)
             {
                 object[] objs = (object[])obj;
-                sendFailure((TcpWork)objs[0], (SendData)objs[1]);
+                handler((TcpWork)objs[0], (SendData)objs[1]);
             }, new object[] { work, sendData });
         }
 
@@ -743,9 +749,10 @@ namespace Ax.Net
             ThreadPool.QueueUserWorkItem(delegate(object objs)
             {
                 // Checked again because the handler may be removed before the pool thread runs.
-                if (receiveed == null) { return; }
+                ReceiveEventHandler handler = receiveed;
+                if (handler == null) { return; }
                 object[] obj = (object[])objs;
-                receiveed((WorkBase)obj[0], (ReceiveData)obj[1]);
+                handler((WorkBase)obj[0], (ReceiveData)obj[1]);
             }, new object[] { work, receiveData });
         }
 
@@ -782,12 +789,13 @@ namespace Ax.Net
 
         protected void OnPingBack(WorkBase workBase, double totalSeconds)
         {
-            if (pingBack == null) { return; }
+            PingBackEventHandler handler = pingBack;
+            if (handler == null) { return; }
             //处于异步回调
             ThreadPool.QueueUserWorkItem(delegate(object obj)
             {
                 object[] objs = (object[])obj;
-                pingBack((TcpWork)objs[0], (double)objs[1]);
+                handler((TcpWork)objs[0], (double)objs[1]);
             }, new object[] { workBase, totalSeconds });
         }
 
@@ -824,9 +832,10 @@ namespace Ax.Net
 
         internal void RaiseNetSlow(WorkBase work)
         {
-            if (netSlow == null) { return; }
+            SlowEventHandler handler = netSlow;
+            if (handler == null) { return; }
             //处于异步回调
-            ThreadPool.QueueUserWorkItem(delegate(Object obj) { netSlow((TcpWork)obj); }, work);
+            ThreadPool.QueueUserWorkItem(delegate(Object obj) { handler((TcpWork)obj); }, work);
         }
 
         //广播类型改变
@@ -863,8 +872,9 @@ namespace Ax.Net
         internal void RaiseBroadcastTypeChanged(WorkBase work, byte boradcastType)
         {
             // Unlike the other events, this one runs synchronously on the caller's thread.
-            if (broadcastTypeChanged == null) { return; }
-            broadcastTypeChanged(work, boradcastType);
+            BroadcastTypeChangedEventHandle handler = broadcastTypeChanged;
+            if (handler == null) { return; }
+            handler(work, boradcastType);
         }
         #endregion
     }

@@ -18,8 +18,9 @@ namespace Ax.Net
         private void eventCloseMessage(Byte type)
         {
             // The event is skipped when nobody has subscribed.
-            if (CloseMessage == null) return;
-            CloseMessage(type);
+            CloseMessageEventHandler handler = CloseMessage;
+            if (handler == null) return;
+            handler(type);
         }
 
         #endregion

@@ -149,58 +149,61 @@ namespace Ax.Net
         /// <returns>服务地址</returns>
         internal IPEndPoint SelectServer(int serverID)
         {
-            if (ServerList.Length == 0) return null;
-
-            //如果全部被禁用了，则重新启用全部地址
-            if (InvalidAddr.Count == ServerList.Length)
+            lock (InvalidAddr)
             {
-                InvalidAddr.Clear();
-                if (State == SocketState.FirstConnect)
-                {
-                    return null;
-                }
-                this.tryErrorCount++;
-                if (this.tryErrorCount > 5)
-                {
-                    this.tryErrorCount = 0;
-                    return null;
-                }
-            }
+                if (ServerList.Length == 0) return null;
 
-            if (ServerList.Length > 1)
-            {
-                // A valid serverID that has not been marked failed is used directly. An
-                // out-of-range ID, -1, or a failed ID falls through to a random pick. With a list
-                // of three, serverID 1 returns ServerList[1] unless index 1 is in InvalidAddr.
-                if (serverID > -1 && serverID < ServerList.Length)
+                //如果全部被禁用了，则重新启用全部地址
+                if (InvalidAddr.Count == ServerList.Length)
                 {
-                    if (!this.InvalidAddr.ContainsKey(serverID))
+                    InvalidAddr.Clear();
+                    if (State == SocketState.FirstConnect)
                     {
-                        lastConnectPos = serverID;
-                        return this.ServerList[serverID];
+                        return null;
+                    }
+                    this.tryErrorCount++;
+                    if (this.tryErrorCount > 5)
+                    {
+                        this.tryErrorCount = 0;
+                        return null;
                     }
                 }
-                Random rd = new Random();
-                int id = rd.Next(0, ServerList.Length);
 
-                // This loop ends because the check above clears InvalidAddr once every index is in
-                // it, so at least one index is always free here. It picks uniformly and retries on
-                // a hit, so it takes more tries as more servers are marked failed.
-                while (InvalidAddr.ContainsKey(id))
+                if (ServerList.Length > 1)
                 {
-                    id = rd.Next(0, ServerList.Length);
+                    // A valid serverID that has not been marked failed is used directly. An
+                    // out-of-range ID, -1, or a failed ID falls through to a random pick. With a list
+                    // of three, serverID 1 returns ServerList[1] unless index 1 is in InvalidAddr.
+                    if (serverID > -1 && serverID < ServerList.Length)
+                    {
+                        if (!this.InvalidAddr.ContainsKey(serverID))
+                        {
+                            lastConnectPos = serverID;
+                            return this.ServerList[serverID];
+                        }
+                    }
+                    Random rd = new Random();
+                    int id = rd.Next(0, ServerList.Length);
+
+                    // This loop ends because the check above clears InvalidAddr once every index is in
+                    // it, so at least one index is always free here. It picks uniformly and retries on
+                    // a hit, so it takes more tries as more servers are marked failed.
+                    while (InvalidAddr.ContainsKey(id))
+                    {
+                        id = rd.Next(0, ServerList.Length);
+                    }
+
+                    lastConnectPos = id;
+                }
+                else
+                {
+                    // With a single server there is nothing to choose from, so index 0 is used even if
+                    // it failed before.
+                    lastConnectPos = 0;
                 }
 
-                lastConnectPos = id;
+                return this.ServerList[lastConnectPos];
             }
-            else
-            {
-                // With a single server there is nothing to choose from, so index 0 is used even if
-                // it failed before.
-                lastConnectPos = 0;
-            }
-
-            return this.ServerList[lastConnectPos];
         }//SelectServer
 
         /// <summary>
@@ -209,7 +212,7 @@ namespace Ax.Net
         internal void UpdateInvalidAddr(bool isvalid)
         {
             // This is called from socket callbacks and thread-pool work items, so the dictionary
-            // is locked while it changes. SelectServer reads it without this lock.
+            // is locked while it changes. SelectServer reads it under the same lock.
             lock (InvalidAddr)
             {
                 if (isvalid)
@@ -247,7 +250,7 @@ namespace Ax.Net
             this.lastConnectPos = -1;
             // A new server list resets the failure marks, retry counter and last index, then tries
             // index 0 first.
-            this.InvalidAddr.Clear();
+            lock (InvalidAddr) { this.InvalidAddr.Clear(); }
             ServerList = serverList;
             ConnectTo(0);
         }
@@ -291,9 +294,15 @@ namespace Ax.Net
             if (this.HasConnected)
             {
                 SetState(SocketState.Connecting);
-                // This assumes SelectServer returns non-null here. It returns null for an empty
-                // list or when all addresses have failed.
+                // SelectServer returns null for an empty list or when all addresses have failed;
+                // that is reported as Failure, as in Reconnection.
                 IPEndPoint ep = SelectServer(-1);
+                if (ep == null)
+                {
+                    SetState(SocketState.Failure);
+                    Owner.RaiseConnectChanged(this, State);
+                    return;
+                }
                 SetRemoteEndPoint(ep.ToString());
                 this.ClientSocket.BeginConnect(ep, new AsyncCallback(OnReconnectResult), null);
             }
@@ -301,6 +310,12 @@ namespace Ax.Net
             {
                 SetState(SocketState.FirstConnect);
                 IPEndPoint ep = SelectServer(serverID);
+                if (ep == null)
+                {
+                    SetState(SocketState.Failure);
+                    Owner.RaiseConnectChanged(this, State);
+                    return;
+                }
                 SetRemoteEndPoint(ep.ToString());
                 this.ClientSocket.BeginConnect(ep, new AsyncCallback(cc_Connect), null);
             }
@@ -687,13 +702,14 @@ namespace Ax.Net
         internal virtual bool RaiseReceive(ReceiveData data)
         {
             // Returns false when nobody is subscribed, so the caller can tell that the data was
-            // not delivered. The field is read twice, so a concurrent unsubscribe between the two
-            // reads could leave it null.
-            if (this.Receive == null)
+            // not delivered. The field is read once, so a concurrent unsubscribe cannot leave a
+            // null delegate to call.
+            WorkReceiveEventHandler handler = this.Receive;
+            if (handler == null)
             {
                 return false;
             }
-            this.Receive(data);
+            handler(data);
             return true;
         }
 
@@ -729,11 +745,12 @@ namespace Ax.Net
         {
             // Returns false when there are no subscribers, so the caller knows the state change
             // went unseen.
-            if (this.ConnectChanged == null)
+            WorkConnectChangedEventHandler handler = this.ConnectChanged;
+            if (handler == null)
             {
                 return false;
             }
-            this.ConnectChanged(state);
+            handler(state);
             return true;
         }
 

@@ -75,6 +75,9 @@ namespace Ax.Tests
             client.ConnectChanged += (w, s) => states.Add(s);
             client.Connect(new IPEndPoint(IPAddress.Loopback, FreePort()));
             Assert.Equal(SocketState.Failure, Take(states));
+            // 空的服务器列表同样报告失败
+            client.Connect(new IPEndPoint[0]);
+            Assert.Equal(SocketState.Failure, Take(states));
         }
 
         [Fact]
