@@ -180,6 +180,16 @@ namespace Ax.Tests
                     Assert.InRange(outer, 0, 30);
                     Assert.Equal(0, bmp.GetPixel(60, 50).A);
                 }
+                // 只有部分边有阴影时，角只画在两边都有阴影处
+                foreach (var bands in new[] { new Padding(10, 0, 10, 0), new Padding(10, 10, 1, 1) })
+                {
+                    border.Padding = bands;
+                    using (var bmp = new Bitmap(border.Width, border.Height))
+                    {
+                        using (Graphics g = Graphics.FromImage(bmp)) border.PaintTo(g);
+                        Assert.InRange(bmp.GetPixel(9, 50).A, 150, 200);
+                    }
+                }
                 border.BorderColor = Color.Red;
                 using (var bmp = new Bitmap(border.Width, border.Height))
                 {

@@ -279,8 +279,9 @@ namespace Ax.Windows.Forms {
             }
 
             // Each corner is a quarter of an ellipse, twice the padding in size, shaded from Alpha
-            // at the main form's corner to transparent, joining the two edge gradients.
-            if (Padding.Left > 0 || Padding.Top > 0) {
+            // at the main form's corner to transparent, joining the two edge gradients. A corner is
+            // drawn only where both of its bands exist, since an empty ellipse has no gradient.
+            if (Padding.Left > 0 && Padding.Top > 0) {
                 using (var gp = new GraphicsPath()) {
                     Rectangle rectangle = new Rectangle(0, 0, Padding.Left * 2, Padding.Top * 2);
                     gp.AddEllipse(rectangle);
@@ -295,7 +296,7 @@ namespace Ax.Windows.Forms {
                 }
             }
 
-            if (Padding.Right > 0 || Padding.Top > 0) {
+            if (Padding.Right > 0 && Padding.Top > 0) {
                 using (var gp = new GraphicsPath()) {
                     Rectangle rectangle = new Rectangle(Bounds.Width - Padding.Right * 2 - 1, 0, Padding.Right * 2, Padding.Top * 2);
                     gp.AddEllipse(rectangle);
@@ -308,7 +309,7 @@ namespace Ax.Windows.Forms {
                 }
             }
 
-            if (Padding.Left > 0 || Padding.Bottom > 0) {
+            if (Padding.Left > 0 && Padding.Bottom > 0) {
                 using (var gp = new GraphicsPath()) {
                     Rectangle rectangle = new Rectangle(0, Bounds.Height - Padding.Bottom * 2, Padding.Left * 2, Padding.Bottom * 2);
                     gp.AddEllipse(rectangle);
@@ -321,10 +322,10 @@ namespace Ax.Windows.Forms {
                 }
             }
 
-            if (Padding.Right > 0 || Padding.Bottom > 0) {
+            if (Padding.Right > 1 && Padding.Bottom > 1) {
                 using (var gp = new GraphicsPath()) {
                     // This corner uses Padding minus one so it meets the bottom and right strips,
-                    // which are drawn one pixel further out.
+                    // which are drawn one pixel further out; so both paddings must exceed one.
                     Rectangle rectangle = new Rectangle(Bounds.Width - (Padding.Right - 1) * 2, Bounds.Height - (Padding.Bottom - 1) * 2, (Padding.Right - 1) * 2, (Padding.Bottom - 1) * 2);
                     gp.AddEllipse(rectangle);
                     using (var pathGradientBrush = new PathGradientBrush(gp)) {
