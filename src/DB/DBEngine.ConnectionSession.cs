@@ -109,7 +109,7 @@ namespace Ax.DB
 					Thread.Sleep(100);
 					lock (this.engine._dbContexts)
 					{
-						if (!this.engine._dbContexts.ContainsValue(this))
+						if (!this.engine._dbContexts.Values.Contains(this))
 							return;
 						if (!this.engine.disposed && DateTime.Now.Subtract(this.lastUsed).TotalSeconds <= this.engine.CloseDelay)
 							continue;

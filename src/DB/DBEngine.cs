@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
@@ -27,7 +28,7 @@ namespace Ax.DB
 		public DBEngine()
 		{
 			this.CloseDelay = 2;
-			this._dbContexts = new Dictionary<int, ConnectionSession>();
+			this._dbContexts = new ConcurrentDictionary<int, ConnectionSession>();
 			this._context = SynchronizationContext.Current;
 		}
 		#endregion
@@ -35,7 +36,7 @@ namespace Ax.DB
 		#region 字段
 		private SynchronizationContext _context;
 		internal bool disposed;
-		private Dictionary<int, ConnectionSession> _dbContexts;
+		private ConcurrentDictionary<int, ConnectionSession> _dbContexts;
 		private int _maxCount = 100;
 		private bool _pooling = true;
 		#endregion
@@ -816,8 +817,10 @@ namespace Ax.DB
 				default:
 					if (!this.Open()) return null;
 
-					OleDbConnection odbConn = (OleDbConnection)this._dbContexts[Thread.CurrentThread.ManagedThreadId].GetDbConn();
-					dt = odbConn.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, new object[] { null, null, null, CreateException.TABLETYPE });
+					// ODBC connections have no OLE DB schema rowsets and answer through GetSchema.
+					DbConnection dbConn = this._dbContexts[Thread.CurrentThread.ManagedThreadId].GetDbConn();
+					dt = dbConn is OleDbConnection odbConn ? odbConn.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, new object[] { null, null, null, CreateException.TABLETYPE })
+						: dbConn.GetSchema("Tables");
 					this.CloseContext();
 					for (int i = dt.Columns.Count - 1; i > -1; --i)
 					{
@@ -842,13 +845,14 @@ namespace Ax.DB
 					object oso = this.ExecuteScalar("Select Distinct Name from SysObjects where xType='U' and name = '" + EscapeSqlValue(tabName) + "'", CommandType.Text);
 					return oso == null ? false : true;
 				case DataType.Oracle:
-					object ooa = this.ExecuteScalar("Select Distinct Name from all_tables where tablespace_name is not null and table_name='" + EscapeSqlValue(tabName) + "'", CommandType.Text);
+					object ooa = this.ExecuteScalar("Select Distinct table_name from all_tables where tablespace_name is not null and table_name='" + EscapeSqlValue(tabName) + "'", CommandType.Text);
 					return ooa == null ? false : true;
 				default:
 					if (!this.Open()) return false;
 
-					OleDbConnection odbConn = (OleDbConnection)this._dbContexts[Thread.CurrentThread.ManagedThreadId].GetDbConn();
-					DataTable dt = odbConn.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, new object[] { null, null, tabName, CreateException.TABLETYPE });
+					DbConnection dbConn = this._dbContexts[Thread.CurrentThread.ManagedThreadId].GetDbConn();
+					DataTable dt = dbConn is OleDbConnection odbConn ? odbConn.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, new object[] { null, null, tabName, CreateException.TABLETYPE })
+						: dbConn.GetSchema("Tables", new string[] { null, null, tabName });
 					this.CloseContext();
 
 					return dt.Rows.Count > 0 ? true : false;
@@ -867,8 +871,8 @@ namespace Ax.DB
 			switch (this.DataType)
 			{
 				case DataType.SQL:
-					sqlCmd = string.Format("select [text] = 0 from syscomments", EscapeSqlValue(tabName));
-					dt = this.GetDataTable(sqlCmd);
+					sqlCmd = "select c.name, c.isnullable from syscolumns c inner join sysobjects o on c.id = o.id where o.name = @tabName order by c.colid";
+					dt = this.GetDataTable(sqlCmd, CommandType.Text, new DbParameter[] { this.CreateParameter(DbType.String, ParameterDirection.Input, "@tabName", tabName) });
 					break;
 				case DataType.Oracle:
 					sqlCmd = "Select * From All_col_comments where comments is not null and OWNER='SI' and TABLE_NAME='" + EscapeSqlValue(tabName) + "'";
@@ -877,8 +881,9 @@ namespace Ax.DB
 				default:
 					if (!this.Open()) return null;
 
-					OleDbConnection odbConn = (OleDbConnection)this._dbContexts[Thread.CurrentThread.ManagedThreadId].GetDbConn();
-					dt = odbConn.GetOleDbSchemaTable(OleDbSchemaGuid.Columns, new object[] { null, null, tabName });
+					DbConnection dbConn = this._dbContexts[Thread.CurrentThread.ManagedThreadId].GetDbConn();
+					dt = dbConn is OleDbConnection odbConn ? odbConn.GetOleDbSchemaTable(OleDbSchemaGuid.Columns, new object[] { null, null, tabName })
+						: dbConn.GetSchema("Columns", new string[] { null, null, tabName });
 					this.CloseContext();
 					for (int i = dt.Columns.Count - 1; i > -1; --i)
 					{
@@ -1025,7 +1030,12 @@ namespace Ax.DB
 				flag = (redt.Rows.Count > 0);
 				redt.Dispose();
 			}
-			catch { flag = false; }
+			catch (Exception ex)
+			{
+				this.ExceptionHandle(CreateException.ENTITYEXISTSLOG,
+						CreateException.ENTITYSELECTEXECUTE + cmd.CommandText + CreateException.HandEmpty + ex.Message);
+				flag = false;
+			}
 			sda.Dispose();
 
 			this.CloseContext();
@@ -1452,7 +1462,7 @@ namespace Ax.DB
 						if (!tInfo.markedForRemoval)
 							return false;
 						tInfo.Destroy();
-						this._dbContexts.Remove(tid);
+						this._dbContexts.TryRemove(tid, out _);
 						break;
 				}
 
@@ -1515,9 +1525,9 @@ namespace Ax.DB
 		/// <returns>图片对象。</returns>
 		private Image ImageBytesChange(byte[] bitByte)
 		{
+			// The stream is left open: GDI+ reads from it for as long as the image is in use.
 			MemoryStream ms = new MemoryStream(bitByte);
 			Image image = Image.FromStream(ms,true,true);
-			ms.Dispose();
 			return image;
 		}
 

@@ -4,8 +4,8 @@
 // transaction-manager requests, attention) and runs every statement on SQLite through
 // Mono.Data.Sqlite. Only a little T-SQL is translated: `top n`, an assignment select ending a batch
 // (`select @a = <expr>[, @b = <expr>...] [from ...]`, with `@@IDENTITY` as last_insert_rowid()),
-// and the sysobjects/syscomments catalogue (views over sqlite_master). Other statements pass
-// through as they are.
+// and the sysobjects/syscolumns/syscomments catalogue (views over sqlite_master). Other statements
+// pass through as they are.
 //
 // Usage: mono SqlServerStub.exe PORT DATABASE_FILE
 using System;
@@ -241,6 +241,7 @@ namespace SqlServerStub
             conn.Open();
             Exec("PRAGMA busy_timeout = 10000");
             Exec("CREATE TEMP VIEW sysobjects AS SELECT rowid AS id, name, CASE type WHEN 'table' THEN 'U' WHEN 'view' THEN 'V' WHEN 'trigger' THEN 'TR' ELSE 'K' END AS xtype FROM main.sqlite_master WHERE name NOT LIKE 'sqlite_%'");
+            Exec("CREATE TEMP VIEW syscolumns AS SELECT m.rowid AS id, p.cid + 1 AS colid, p.name, CASE WHEN p.\"notnull\" OR p.pk THEN 0 ELSE 1 END AS isnullable FROM main.sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type IN ('table', 'view')");
             Exec("CREATE TEMP VIEW syscomments AS SELECT rowid AS id, sql AS text FROM main.sqlite_master WHERE sql IS NOT NULL");
 
             var w = new TokenWriter();

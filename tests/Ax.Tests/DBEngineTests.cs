@@ -253,7 +253,8 @@ namespace Ax.Tests
             Assert.Contains(tables.Select(), r => (string)r["name"] == "people");
             Assert.True(db.TableExists("notes"));
             Assert.False(db.TableExists("nothing"));
-            Assert.NotNull(db.GetColumnsInfo("people"));
+            DataTable columns = db.GetColumnsInfo("people");
+            Assert.Equal(new[] { "id", "name", "age" }, Array.ConvertAll(columns.Select(), r => (string)r["name"]));
             Assert.Empty(db.GetProcedureList().Rows);
             DataTable info = db.GetProcedureInfo("adults");
             Assert.Contains("age >= 18", (string)info.Rows[0][0]);
