@@ -80,16 +80,16 @@ namespace Ax.Net
             get { return WorkSocketList.Count; }
         }
 
-        private int SendTimeout1 = 1;
+        private int sendTimeout = 1;
         public int SendTimeout
         {
             get
             {
-                return SendTimeout1;
+                return sendTimeout;
             }
             set
             {
-                SendTimeout1 = value;
+                sendTimeout = value;
             }
         }
 
@@ -111,7 +111,7 @@ namespace Ax.Net
         internal void CloseWork(WorkBase work, int tag)
         {
             SocketState state = work.State;
-            string eidd;
+            string host;
             lock (work)
             {
                 // Only the first close of a connected work gets past this check. The state moves
@@ -125,9 +125,9 @@ namespace Ax.Net
                 {
                     if (IsServer)
                     {
-                        eidd = work.RemoteEndPoint.Split(':')[0];
-                        if (IsAddressAllowed(eidd, false) == true)
-                            DisableAddressHandle(eidd, true);
+                        host = work.RemoteEndPoint.Split(':')[0];
+                        if (IsAddressAllowed(host, false) == true)
+                            DisableAddressHandle(host, true);
                     }
                     else
                     {
@@ -201,19 +201,16 @@ namespace Ax.Net
         //返回制定地址的链接
         public WorkBase GetSocketWork(string remoteEndPoint)
         {
-            WorkBase work;
-            foreach (WorkBase temp in SocketWorks)
+            foreach (WorkBase work in SocketWorks)
             {
                 // Exact string match on the endpoint text, searched in the current snapshot; null
                 // when nothing matches.
-                if (temp.RemoteEndPoint == remoteEndPoint)
+                if (work.RemoteEndPoint == remoteEndPoint)
                 {
-                    work = temp;
                     return work;
                 }
             }
-            work = null;
-            return work;
+            return null;
         }
 
         //广播数据
@@ -325,7 +322,7 @@ namespace Ax.Net
                 // with SendFailure. Any other type gets a new packet with the next SendID.
                 if (sendData.BroadcastType == 0x00)
                 {
-                    sendPacket = work.ManagePacket((byte)0x00, 0);
+                    sendPacket = work.ManagePacket(0x00, 0);
                     if (sendPacket == null) { RaiseSendFailure(work, sendData); return; }
                 }
                 else
@@ -388,7 +385,7 @@ namespace Ax.Net
         private void BreakUpSendPacket(SendPacket sendPacket)
         {
             byte[] buffer = null;
-            int breakLength = 0;
+            int chunkCount = 0;
             int SendLength = 0;
             // The header chunk is eight bytes, one more than HeaderLength, and always goes first
             // in Chunks, even when Data is null. Byte 5 holds the chunk count cast to a byte.
@@ -396,7 +393,7 @@ namespace Ax.Net
             buffer = new byte[8];
             buffer[0] = 0x40;
             buffer[1] = 0x2A;
-            buffer[2] = 0xFB;
+            buffer[2] = (byte)MessageType.HaveAxData;
             buffer[3] = sendPacket.Id;
             buffer[4] = sendPacket.SendData.Mark;
 
@@ -406,25 +403,25 @@ namespace Ax.Net
                 // Chunk count: each chunk carries BufferSize - HeaderLength payload bytes, and the
                 // quotient is rounded up. With the defaults, 10000 / 8185 = 1.22 gives 2 chunks and
                 // 8185 bytes give 1.
-                breakLength = (int)Math.Ceiling((double)SendLength / (BufferSize - HeaderLength));
-                byte[] sendLengths = PacketCodec.GetCrc16(sendPacket.SendData.Data);
-                buffer[6] = sendLengths[0];
-                buffer[7] = sendLengths[1];
+                chunkCount = (int)Math.Ceiling((double)SendLength / (BufferSize - HeaderLength));
+                byte[] crc = PacketCodec.GetCrc16(sendPacket.SendData.Data);
+                buffer[6] = crc[0];
+                buffer[7] = crc[1];
             }
             else
             {
                 buffer[6] = 0x00;
                 buffer[7] = 0x00;
             }
-            buffer[5] = (byte)breakLength;
+            buffer[5] = (byte)chunkCount;
             sendPacket.Chunks.Add(buffer);
 
             // With no data, only the header chunk is queued.
             if (sendPacket.SendData.Data == null) { return; }
             byte[] packet = null;
-            for (int i = 0; i < breakLength; i++)
+            for (int i = 0; i < chunkCount; i++)
             {
-                if (i == breakLength - 1)
+                if (i == chunkCount - 1)
                 {
                     // The last chunk holds only the remainder plus the header. For 10000 bytes
                     // that is 10000 - 8185 = 1815 payload bytes, in a 1822-byte array.
@@ -432,7 +429,7 @@ namespace Ax.Net
                     Array.Copy(sendPacket.SendData.Data, i * (BufferSize - HeaderLength), packet, HeaderLength, SendLength - i * (BufferSize - HeaderLength));
                     packet[0] = 0x40;
                     packet[1] = 0x2A;
-                    packet[2] = 0xFC;
+                    packet[2] = (byte)MessageType.SPBuffer;
                     packet[3] = sendPacket.Id;
                     packet[4] = (byte)i;
                     // Payload length is stored as the quotient and remainder of 255, not 256. A
@@ -446,7 +443,7 @@ namespace Ax.Net
                     Array.Copy(sendPacket.SendData.Data, i * (BufferSize - HeaderLength), packet, HeaderLength, BufferSize - HeaderLength);
                     packet[0] = 0x40;
                     packet[1] = 0x2A;
-                    packet[2] = 0xFC;
+                    packet[2] = (byte)MessageType.SPBuffer;
                     packet[3] = sendPacket.Id;
                     packet[4] = (byte)i;
                     packet[5] = (byte)((packet.Length - HeaderLength) / 255);
@@ -495,9 +492,8 @@ namespace Ax.Net
                 do
                 {
                     comparand = handler;
-                    ConnectChangedEventHandler handler3 = (ConnectChangedEventHandler)Delegate.Combine(comparand, value);
-                    ConnectChangedEventHandler handler5 = Interlocked.CompareExchange<ConnectChangedEventHandler>(ref connectChanged, handler3, comparand);
-                    handler = handler5;
+                    ConnectChangedEventHandler combined = (ConnectChangedEventHandler)Delegate.Combine(comparand, value);
+                    handler = Interlocked.CompareExchange(ref connectChanged, combined, comparand);
                 }
                 while (handler != comparand);
             }
@@ -508,9 +504,8 @@ namespace Ax.Net
                 do
                 {
                     comparand = handler;
-                    ConnectChangedEventHandler handler3 = (ConnectChangedEventHandler)Delegate.Remove(comparand, value);
-                    ConnectChangedEventHandler handler5 = Interlocked.CompareExchange<ConnectChangedEventHandler>(ref connectChanged, handler3, comparand);
-                    handler = handler5;
+                    ConnectChangedEventHandler remaining = (ConnectChangedEventHandler)Delegate.Remove(comparand, value);
+                    handler = Interlocked.CompareExchange(ref connectChanged, remaining, comparand);
                 }
                 while (handler != comparand);
             }
@@ -542,9 +537,8 @@ namespace Ax.Net
                 do
                 {
                     comparand = handler;
-                    ReconnectedEventHandler handler3 = (ReconnectedEventHandler)Delegate.Combine(comparand, value);
-                    ReconnectedEventHandler handler5 = Interlocked.CompareExchange<ReconnectedEventHandler>(ref reconnected, handler3, comparand);
-                    handler = handler5;
+                    ReconnectedEventHandler combined = (ReconnectedEventHandler)Delegate.Combine(comparand, value);
+                    handler = Interlocked.CompareExchange(ref reconnected, combined, comparand);
                 }
                 while (handler != comparand);
             }
@@ -555,9 +549,8 @@ namespace Ax.Net
                 do
                 {
                     comparand = handler;
-                    ReconnectedEventHandler handler3 = (ReconnectedEventHandler)Delegate.Remove(comparand, value);
-                    ReconnectedEventHandler handler5 = Interlocked.CompareExchange<ReconnectedEventHandler>(ref reconnected, handler3, comparand);
-                    handler = handler5;
+                    ReconnectedEventHandler remaining = (ReconnectedEventHandler)Delegate.Remove(comparand, value);
+                    handler = Interlocked.CompareExchange(ref reconnected, remaining, comparand);
                 }
                 while (handler != comparand);
             }
@@ -581,9 +574,8 @@ namespace Ax.Net
                 do
                 {
                     comparand = handler;
-                    SendBeginEventHandler handler3 = (SendBeginEventHandler)Delegate.Combine(comparand, value);
-                    SendBeginEventHandler handler5 = Interlocked.CompareExchange<SendBeginEventHandler>(ref sendBegin, handler3, comparand);
-                    handler = handler5;
+                    SendBeginEventHandler combined = (SendBeginEventHandler)Delegate.Combine(comparand, value);
+                    handler = Interlocked.CompareExchange(ref sendBegin, combined, comparand);
                 }
                 while (handler != comparand);
             }
@@ -594,9 +586,8 @@ namespace Ax.Net
                 do
                 {
                     comparand = handler;
-                    SendBeginEventHandler handler3 = (SendBeginEventHandler)Delegate.Remove(comparand, value);
-                    SendBeginEventHandler handler5 = Interlocked.CompareExchange<SendBeginEventHandler>(ref sendBegin, handler3, comparand);
-                    handler = handler5;
+                    SendBeginEventHandler remaining = (SendBeginEventHandler)Delegate.Remove(comparand, value);
+                    handler = Interlocked.CompareExchange(ref sendBegin, remaining, comparand);
                 }
                 while (handler != comparand);
             }
@@ -624,9 +615,8 @@ namespace Ax.Net
                 do
                 {
                     comparand = handler;
-                    SendOverEventHandler handler3 = (SendOverEventHandler)Delegate.Combine(comparand, value);
-                    SendOverEventHandler handler5 = Interlocked.CompareExchange<SendOverEventHandler>(ref sendOver, handler3, comparand);
-                    handler = handler5;
+                    SendOverEventHandler combined = (SendOverEventHandler)Delegate.Combine(comparand, value);
+                    handler = Interlocked.CompareExchange(ref sendOver, combined, comparand);
                 }
                 while (handler != comparand);
             }
@@ -637,9 +627,8 @@ namespace Ax.Net
                 do
                 {
                     comparand = handler;
-                    SendOverEventHandler handler3 = (SendOverEventHandler)Delegate.Remove(comparand, value);
-                    SendOverEventHandler handler5 = Interlocked.CompareExchange<SendOverEventHandler>(ref sendOver, handler3, comparand);
-                    handler = handler5;
+                    SendOverEventHandler remaining = (SendOverEventHandler)Delegate.Remove(comparand, value);
+                    handler = Interlocked.CompareExchange(ref sendOver, remaining, comparand);
                 }
                 while (handler != comparand);
             }
@@ -667,9 +656,8 @@ namespace Ax.Net
                 do
                 {
                     comparand = handler;
-                    SendFailureEventHandler handler3 = (SendFailureEventHandler)Delegate.Combine(comparand, value);
-                    SendFailureEventHandler handler5 = Interlocked.CompareExchange<SendFailureEventHandler>(ref sendFailure, handler3, comparand);
-                    handler = handler5;
+                    SendFailureEventHandler combined = (SendFailureEventHandler)Delegate.Combine(comparand, value);
+                    handler = Interlocked.CompareExchange(ref sendFailure, combined, comparand);
                 }
                 while (handler != comparand);
             }
@@ -680,9 +668,8 @@ namespace Ax.Net
                 do
                 {
                     comparand = handler;
-                    SendFailureEventHandler handler3 = (SendFailureEventHandler)Delegate.Remove(comparand, value);
-                    SendFailureEventHandler handler5 = Interlocked.CompareExchange<SendFailureEventHandler>(ref sendFailure, handler3, comparand);
-                    handler = handler5;
+                    SendFailureEventHandler remaining = (SendFailureEventHandler)Delegate.Remove(comparand, value);
+                    handler = Interlocked.CompareExchange(ref sendFailure, remaining, comparand);
                 }
                 while (handler != comparand);
             }
@@ -710,9 +697,8 @@ namespace Ax.Net
                 do
                 {
                     comparand = handler;
-                    ReceiveEventHandler handler3 = (ReceiveEventHandler)Delegate.Combine(comparand, value);
-                    ReceiveEventHandler handler5 = Interlocked.CompareExchange<ReceiveEventHandler>(ref receiveed, handler3, comparand);
-                    handler = handler5;
+                    ReceiveEventHandler combined = (ReceiveEventHandler)Delegate.Combine(comparand, value);
+                    handler = Interlocked.CompareExchange(ref receiveed, combined, comparand);
                 }
                 while (handler != comparand);
             }
@@ -723,9 +709,8 @@ namespace Ax.Net
                 do
                 {
                     comparand = handler;
-                    ReceiveEventHandler handler3 = (ReceiveEventHandler)Delegate.Remove(comparand, value);
-                    ReceiveEventHandler handler5 = Interlocked.CompareExchange<ReceiveEventHandler>(ref receiveed, handler3, comparand);
-                    handler = handler5;
+                    ReceiveEventHandler remaining = (ReceiveEventHandler)Delegate.Remove(comparand, value);
+                    handler = Interlocked.CompareExchange(ref receiveed, remaining, comparand);
                 }
                 while (handler != comparand);
             }
@@ -766,9 +751,8 @@ namespace Ax.Net
                 do
                 {
                     comparand = handler;
-                    PingBackEventHandler handler3 = (PingBackEventHandler)Delegate.Combine(comparand, value);
-                    PingBackEventHandler handler5 = Interlocked.CompareExchange<PingBackEventHandler>(ref pingBack, handler3, comparand);
-                    handler = handler5;
+                    PingBackEventHandler combined = (PingBackEventHandler)Delegate.Combine(comparand, value);
+                    handler = Interlocked.CompareExchange(ref pingBack, combined, comparand);
                 }
                 while (handler != comparand);
             }
@@ -779,9 +763,8 @@ namespace Ax.Net
                 do
                 {
                     comparand = handler;
-                    PingBackEventHandler handler3 = (PingBackEventHandler)Delegate.Remove(comparand, value);
-                    PingBackEventHandler handler5 = Interlocked.CompareExchange<PingBackEventHandler>(ref pingBack, handler3, comparand);
-                    handler = handler5;
+                    PingBackEventHandler remaining = (PingBackEventHandler)Delegate.Remove(comparand, value);
+                    handler = Interlocked.CompareExchange(ref pingBack, remaining, comparand);
                 }
                 while (handler != comparand);
             }
@@ -809,9 +792,8 @@ namespace Ax.Net
                 do
                 {
                     comparand = handler;
-                    SlowEventHandler handler3 = (SlowEventHandler)Delegate.Combine(comparand, value);
-                    SlowEventHandler handler5 = Interlocked.CompareExchange<SlowEventHandler>(ref netSlow, handler3, comparand);
-                    handler = handler5;
+                    SlowEventHandler combined = (SlowEventHandler)Delegate.Combine(comparand, value);
+                    handler = Interlocked.CompareExchange(ref netSlow, combined, comparand);
                 }
                 while (handler != comparand);
             }
@@ -822,9 +804,8 @@ namespace Ax.Net
                 do
                 {
                     comparand = handler;
-                    SlowEventHandler handler3 = (SlowEventHandler)Delegate.Remove(comparand, value);
-                    SlowEventHandler handler5 = Interlocked.CompareExchange<SlowEventHandler>(ref netSlow, handler3, comparand);
-                    handler = handler5;
+                    SlowEventHandler remaining = (SlowEventHandler)Delegate.Remove(comparand, value);
+                    handler = Interlocked.CompareExchange(ref netSlow, remaining, comparand);
                 }
                 while (handler != comparand);
             }
@@ -848,9 +829,8 @@ namespace Ax.Net
                 do
                 {
                     comparand = handler;
-                    BroadcastTypeChangedEventHandle handler3 = (BroadcastTypeChangedEventHandle)Delegate.Combine(comparand, value);
-                    BroadcastTypeChangedEventHandle handler5 = Interlocked.CompareExchange<BroadcastTypeChangedEventHandle>(ref broadcastTypeChanged, handler3, comparand);
-                    handler = handler5;
+                    BroadcastTypeChangedEventHandle combined = (BroadcastTypeChangedEventHandle)Delegate.Combine(comparand, value);
+                    handler = Interlocked.CompareExchange(ref broadcastTypeChanged, combined, comparand);
                 }
                 while (handler != comparand);
             }
@@ -861,9 +841,8 @@ namespace Ax.Net
                 do
                 {
                     comparand = handler;
-                    BroadcastTypeChangedEventHandle handler3 = (BroadcastTypeChangedEventHandle)Delegate.Remove(comparand, value);
-                    BroadcastTypeChangedEventHandle handler5 = Interlocked.CompareExchange<BroadcastTypeChangedEventHandle>(ref broadcastTypeChanged, handler3, comparand);
-                    handler = handler5;
+                    BroadcastTypeChangedEventHandle remaining = (BroadcastTypeChangedEventHandle)Delegate.Remove(comparand, value);
+                    handler = Interlocked.CompareExchange(ref broadcastTypeChanged, remaining, comparand);
                 }
                 while (handler != comparand);
             }

@@ -30,7 +30,7 @@ namespace Ax.Net
 
         IPEndPoint[] _ServerList;
         DateTime _SendTime;
-        string _RemoteIP;
+        string _RemoteEndPoint;
         IDisposable _Tag;
         SocketState _State;
         bool _IsSlowWarning;
@@ -69,11 +69,11 @@ namespace Ax.Net
         /// </summary>
         public string RemoteEndPoint
         {
-            get { return _RemoteIP; }
+            get { return _RemoteEndPoint; }
         }
         internal void SetRemoteEndPoint(string value)
         {
-            this._RemoteIP = value;
+            this._RemoteEndPoint = value;
         }
 
         /// <summary>
@@ -317,7 +317,7 @@ namespace Ax.Net
                     return;
                 }
                 SetRemoteEndPoint(ep.ToString());
-                this.ClientSocket.BeginConnect(ep, new AsyncCallback(cc_Connect), null);
+                this.ClientSocket.BeginConnect(ep, new AsyncCallback(OnConnectResult), null);
             }
 
         }//ConnectTo
@@ -335,7 +335,7 @@ namespace Ax.Net
         }//CreateSocket
         #region Socket连接
 
-        void cc_Connect(IAsyncResult ar)
+        void OnConnectResult(IAsyncResult ar)
         {
             try
             {
@@ -394,7 +394,7 @@ namespace Ax.Net
             {
                 CreateSocket();
                 SetRemoteEndPoint(ep.ToString());
-                this.ClientSocket.BeginConnect(ep, new AsyncCallback(cc_Connect), null);
+                this.ClientSocket.BeginConnect(ep, new AsyncCallback(OnConnectResult), null);
             }
         }//Reconnection
 
@@ -428,7 +428,7 @@ namespace Ax.Net
         #endregion//Socket连接
         #region Socket接收
 
-        void cc_Receive(IAsyncResult ar)
+        void OnReceiveResult(IAsyncResult ar)
         {
             // A receive that completes after the state has left Connect is dropped, so no new read
             // is posted on a closing socket.
@@ -480,8 +480,7 @@ namespace Ax.Net
         }//AsyncReceive
         protected virtual bool OnReceiveCallBack(byte[] data)
         {
-            bool isBeginReceive = false;
-            return isBeginReceive;
+            return false;
         }//数据接收后回调函数
 
         #endregion//Socket接收
@@ -570,7 +569,7 @@ namespace Ax.Net
 
             try
             {
-                ClientSocket.BeginReceive(receiveBuf, 0, receiveBuf.Length, SocketFlags.None, new AsyncCallback(cc_Receive), null);
+                ClientSocket.BeginReceive(receiveBuf, 0, receiveBuf.Length, SocketFlags.None, new AsyncCallback(OnReceiveResult), null);
             }
             catch (Exception)
             {
@@ -675,27 +674,27 @@ namespace Ax.Net
                 // until no other thread changed Receive in between, so concurrent subscriptions
                 // are not lost.
                 WorkReceiveEventHandler handler = this.Receive;
-                WorkReceiveEventHandler handler2, handler3;
+                WorkReceiveEventHandler comparand, combined;
                 do
                 {
-                    handler2 = handler;
-                    handler3 = (WorkReceiveEventHandler)System.Delegate.Combine(handler2, value);
-                    handler = Interlocked.CompareExchange<WorkReceiveEventHandler>(ref this.Receive, handler3, handler2);
+                    comparand = handler;
+                    combined = (WorkReceiveEventHandler)System.Delegate.Combine(comparand, value);
+                    handler = Interlocked.CompareExchange(ref this.Receive, combined, comparand);
                 }
-                while (handler != handler2);
+                while (handler != comparand);
             }
             remove
             {
                 // Same retry loop as add, using Delegate.Remove.
                 WorkReceiveEventHandler handler = this.Receive;
-                WorkReceiveEventHandler handler2, handler3;
+                WorkReceiveEventHandler comparand, remaining;
                 do
                 {
-                    handler2 = handler;
-                    handler3 = (WorkReceiveEventHandler)System.Delegate.Remove(handler2, value);
-                    handler = Interlocked.CompareExchange<WorkReceiveEventHandler>(ref this.Receive, handler3, handler2);
+                    comparand = handler;
+                    remaining = (WorkReceiveEventHandler)System.Delegate.Remove(comparand, value);
+                    handler = Interlocked.CompareExchange(ref this.Receive, remaining, comparand);
                 }
-                while (handler != handler2);
+                while (handler != comparand);
             }
         }
 
@@ -718,26 +717,26 @@ namespace Ax.Net
             add
             {
                 WorkConnectChangedEventHandler handler = this.ConnectChanged;
-                WorkConnectChangedEventHandler handler2, handler3;
+                WorkConnectChangedEventHandler comparand, combined;
                 do
                 {
-                    handler2 = handler;
-                    handler3 = (WorkConnectChangedEventHandler)System.Delegate.Combine(handler2, value);
-                    handler = Interlocked.CompareExchange<WorkConnectChangedEventHandler>(ref this.ConnectChanged, handler3, handler2);
+                    comparand = handler;
+                    combined = (WorkConnectChangedEventHandler)System.Delegate.Combine(comparand, value);
+                    handler = Interlocked.CompareExchange(ref this.ConnectChanged, combined, comparand);
                 }
-                while (handler != handler2);
+                while (handler != comparand);
             }
             remove
             {
                 WorkConnectChangedEventHandler handler = this.ConnectChanged;
-                WorkConnectChangedEventHandler handler2, handler3;
+                WorkConnectChangedEventHandler comparand, remaining;
                 do
                 {
-                    handler2 = handler;
-                    handler3 = (WorkConnectChangedEventHandler)System.Delegate.Remove(handler2, value);
-                    handler = Interlocked.CompareExchange<WorkConnectChangedEventHandler>(ref this.ConnectChanged, handler3, handler2);
+                    comparand = handler;
+                    remaining = (WorkConnectChangedEventHandler)System.Delegate.Remove(comparand, value);
+                    handler = Interlocked.CompareExchange(ref this.ConnectChanged, remaining, comparand);
                 }
-                while (handler != handler2);
+                while (handler != comparand);
             }
         }
 
