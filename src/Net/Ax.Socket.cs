@@ -18,9 +18,8 @@ namespace Ax.Net
         /// <param name="serverList">IPEndPoint(IP+端口)列表</param>
         public SocketWork Connect(IPEndPoint[] serverList)
         {
-            SocketWork socket1 = new SocketWork(this, serverList);
-            socket1.ConnectTo(0);
-            SocketWork socket = socket1;
+            SocketWork socket = new SocketWork(this, serverList);
+            socket.ConnectTo(0);
             return socket;
         }
 
@@ -30,10 +29,8 @@ namespace Ax.Net
         /// <param name="ipe">IPEndPoint(IP+端口)</param>
         public SocketWork Connect(IPEndPoint ipe)
         {
-            SocketWork socket;
             IPEndPoint[] ipList = new IPEndPoint[] { ipe };
-            socket = Connect(ipList);
-            return socket;
+            return Connect(ipList);
         }
 
         /// <summary>
@@ -49,8 +46,7 @@ namespace Ax.Net
             try { remoteEndPoint = new IPEndPoint(IPAddress.Parse(addr), port); }
             catch { SysLog.WriteLog("Connect", "输入IP:" + addr + "地址不正确无法建立链接。"); return null; }
             IPEndPoint[] ipList = new IPEndPoint[] { remoteEndPoint };
-            SocketWork socket = Connect(ipList);
-            return socket;
+            return Connect(ipList);
         }
     }
 

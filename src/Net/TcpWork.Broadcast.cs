@@ -10,7 +10,7 @@ namespace Ax.Net
         /// One locked entry point for the receive dictionary: 0 stores, 1 resets and removes by
         /// value.Flags, 2 looks up, 3 clears. Nothing is done unless connected.
         /// </summary>
-        private CacheEntry RegisterDictHandlerByte(byte key, CacheEntry value, int flag)
+        private CacheEntry ManageReceiveEntry(byte key, CacheEntry value, int flag)
         {
             lock (receiveBufDict)
             {
@@ -47,14 +47,14 @@ namespace Ax.Net
         private void CreateBroadcastType()
         {
             broadcastBits.Clear();
-            int tempClac = 0;
+            int bit = 0;
             // Splits the broadcast type into its set bits, e.g. 13 gives 1, 4 and 8.
             int temp = BroadcastType;
             while (temp > 0)
             {
-                int n = (int)(temp % 2 * Math.Pow(2.0, tempClac++));
+                int n = (int)(temp % 2 * Math.Pow(2.0, bit++));
                 if (n != 0) broadcastBits.Add((Byte)n);
-                temp = (int)(temp / 2);
+                temp = temp / 2;
             }
         }
 
@@ -104,12 +104,12 @@ namespace Ax.Net
                             // Bytes 5 and 6 hold the payload length, so the frame is waited on
                             // until they have arrived.
                             if (receiveCache.Count < 7) return true;   //<7 wait more receive
-                            byte lBuf = receiveCache[5];
-                            byte hBuf = receiveCache[6];
-                            // The length is built as lBuf * 0xff + hBuf, not * 256, and
+                            byte quotient = receiveCache[5];
+                            byte remainder = receiveCache[6];
+                            // The length is built as quotient * 0xff + remainder, not * 256, and
                             // HeaderLength is added as the header size; e.g. 1, 2 with a
                             // header of 7 gives 264 bytes.
-                            totalLength = lBuf * 0xff + hBuf + Owner.HeaderLength;
+                            totalLength = quotient * 0xff + remainder + Owner.HeaderLength;
                         }
                         break;
                     default:
@@ -133,7 +133,7 @@ namespace Ax.Net
             if (IsClosedByUser) return false;
             switch (type)
             {
-                case (MessageType.SetBroadcastType):
+                case MessageType.SetBroadcastType:
                     if (Owner.IsServer)
                     {
                         // Only the IP part of "ip:port" is used to register this link with the
@@ -158,14 +158,14 @@ namespace Ax.Net
                         }
                     }
                     break;
-                case  (MessageType.GetBroadcastType):
+                case MessageType.GetBroadcastType:
                     remoteBroadcastType = buffer[3];
                     Owner.RaiseBroadcastTypeChanged(this, remoteBroadcastType);
                     break;
-                case (MessageType.SlowWarning):
+                case MessageType.SlowWarning:
                     Owner.RaiseNetSlow(this);
                     break;
-                case (MessageType.SetDtuCommand):
+                case MessageType.SetDtuCommand:
                     IsClosedByUser = true;
                     if (Owner.IsServer)
                     {
@@ -179,20 +179,20 @@ namespace Ax.Net
                     }
                     // After a close command no further frames are handled, so parsing stops here.
                     return false;
-                case (MessageType.SendHeart):
+                case MessageType.SendHeart:
                     break;
-                case (MessageType.HaveAxData):
+                case MessageType.HaveAxData:
                     var info = new CacheEntry()
                     {
                         Flags = buffer[3],
                         Kind = buffer[4]
                     };
-                    int totalLength = buffer[5];
+                    int segmentCount = buffer[5];
                     // A count of zero means no segments follow; the message is complete with only
                     // its kind byte.
-                    if (totalLength > 0)
+                    if (segmentCount > 0)
                     {
-                        info.Segments = new List<byte>[totalLength];
+                        info.Segments = new List<byte>[segmentCount];
                         info.Payload[0] = buffer[6];
                         info.Payload[1] = buffer[7];
                     }
@@ -210,32 +210,32 @@ namespace Ax.Net
                     info.Timestamp = DateTime.Now;
                     // A header with the same flags replaces any earlier entry still in the
                     // dictionary.
-                    RegisterDictHandlerByte(info.Flags, info, 0);
+                    ManageReceiveEntry(info.Flags, info, 0);
                     break;
-                case (MessageType.SPBuffer):
-                    var cBytes = RegisterDictHandlerByte(buffer[3], null, 2);
-                    if (cBytes == null) break;
-                    cBytes.Timestamp = DateTime.Now;
+                case MessageType.SPBuffer:
+                    var entry = ManageReceiveEntry(buffer[3], null, 2);
+                    if (entry == null) break;
+                    entry.Timestamp = DateTime.Now;
                     var data = new List<byte>(buffer);
                     // The header of HeaderLength bytes is stripped, leaving only the payload
                     // of this segment.
                     for (int i = 0; i < Owner.HeaderLength; i++) data.RemoveAt(0);
-                    int zhBuf = buffer[4];
+                    int segmentIndex = buffer[4];
                     // Segments with no matching header or an index past the declared count are
                     // dropped.
-                    if (cBytes.Segments == null || zhBuf >= cBytes.Segments.Length) break;
-                    cBytes.Segments[zhBuf] = data;
-                    TotalPacket(cBytes);
+                    if (entry.Segments == null || segmentIndex >= entry.Segments.Length) break;
+                    entry.Segments[segmentIndex] = data;
+                    AssemblePacket(entry);
                     break;
-                case (MessageType.ReceiveComplete):
-                    var nseBuff = ManagePacket(buffer[3], 1);
-                    if (nseBuff == null) break;
-                    Owner.RaiseSendOver(this, nseBuff.SendData.SendID);
+                case MessageType.ReceiveComplete:
+                    var sent = ManagePacket(buffer[3], 1);
+                    if (sent == null) break;
+                    Owner.RaiseSendOver(this, sent.SendData.SendID);
                     break;
-                case (MessageType.SendAbnormal):
-                    var zebyte = ManagePacket(buffer[3], 2);
-                    if (zebyte == null) break;
-                    TransmitPacket(zebyte);
+                case MessageType.SendAbnormal:
+                    var resend = ManagePacket(buffer[3], 2);
+                    if (resend == null) break;
+                    TransmitPacket(resend);
                     break;
                 default:
                     break;
@@ -243,16 +243,16 @@ namespace Ax.Net
             return true;
         }
 
-        /// <param name="cBytes"></param>
-        private void TotalPacket(CacheEntry cBytes)
+        /// <param name="entry"></param>
+        private void AssemblePacket(CacheEntry entry)
         {
-            foreach (var list in cBytes.Segments)
+            foreach (var list in entry.Segments)
             {
                 // Reassembly waits until every segment slot is filled.
                 if (list == null) return;
             }
             var totalList = new List<byte>();
-            foreach (var list in cBytes.Segments)
+            foreach (var list in entry.Segments)
             {
                 totalList.AddRange(list);
             }
@@ -261,23 +261,23 @@ namespace Ax.Net
             totalList = null;
             // The CRC16 from the header is compared byte by byte; a mismatch asks the sender to
             // resend this ID.
-            if (testcrc16[0] == cBytes.Payload[0] && testcrc16[1] == cBytes.Payload[1])
+            if (testcrc16[0] == entry.Payload[0] && testcrc16[1] == entry.Payload[1])
             {
                 //totlaComplet
-                if (cBytes.Flags < 101) SendCommand(MessageType.ReceiveComplete, cBytes.Flags);
+                if (entry.Flags < 101) SendCommand(MessageType.ReceiveComplete, entry.Flags);
                 var packet = new ReceiveData();
                 packet.SetData(bytes);
-                packet.SetMark(cBytes.Kind);
+                packet.SetMark(entry.Kind);
                 Owner.RaiseReceive(this, packet);
             }
             else
             {
                 //socket resent
-                if (cBytes.Flags < 101) SendCommand(MessageType.SendAbnormal, cBytes.Flags);
+                if (entry.Flags < 101) SendCommand(MessageType.SendAbnormal, entry.Flags);
             }
             // The entry is removed whether the check passed or failed; a resend must start again
             // with a new header.
-            RegisterDictHandlerByte(cBytes.Flags, cBytes, 1);
+            ManageReceiveEntry(entry.Flags, entry, 1);
         }
 
         #endregion
@@ -296,21 +296,21 @@ namespace Ax.Net
                         return i;
                     }
                 }
-                var removewaitQueue = new List<Byte>();
+                var expiredIds = new List<Byte>();
                 DateTime nowtime = DateTime.Now;
-                foreach (var listQueue in sendPacketMap.Values)
+                foreach (var packet in sendPacketMap.Values)
                 {
                     // With all IDs in use, packets older than SendTimeout minutes are freed and
                     // the first freed ID is reused.
-                    if (nowtime.Subtract(listQueue.CreatedAt).TotalMinutes > Owner.SendTimeout) removewaitQueue.Add(listQueue.Id);
+                    if (nowtime.Subtract(packet.CreatedAt).TotalMinutes > Owner.SendTimeout) expiredIds.Add(packet.Id);
                 }
-                if (removewaitQueue.Count > 0)
+                if (expiredIds.Count > 0)
                 {
-                    foreach (var listremove in removewaitQueue)
+                    foreach (var id in expiredIds)
                     {
-                        sendPacketMap.Remove(listremove);
+                        sendPacketMap.Remove(id);
                     }
-                    return removewaitQueue[0];
+                    return expiredIds[0];
                 }
                 // No ID could be freed, so the owner is told the queue is full and -1 is returned.
                 Owner.RaiseNetSlow(this);
@@ -336,24 +336,24 @@ namespace Ax.Net
                                 SwapSendState(false);
                                 return null;
                             }
-                            var broadcasrbox = GetNextPacketID();
-                            if (broadcasrbox < 0)
+                            var packetId = GetNextPacketID();
+                            if (packetId < 0)
                             {
                                 SwapSendState(false);
                                 return null;
                             }
-                            var box = new SendPacket((Byte)broadcasrbox);
-                            sendPacketMap[box.Id] = box;
-                            return box;
+                            var packet = new SendPacket((Byte)packetId);
+                            sendPacketMap[packet.Id] = packet;
+                            return packet;
                         }
                     case 1:
-                        SendPacket mod = null;
+                        SendPacket acknowledged = null;
                         if (sendPacketMap.ContainsKey(key))
                         {
-                            mod = sendPacketMap[key];
+                            acknowledged = sendPacketMap[key];
                             sendPacketMap.Remove(key);
                         }
-                        return mod;
+                        return acknowledged;
                     case 2:
                         if (!sendPacketMap.ContainsKey(key)) return null;
                         return sendPacketMap[key];
@@ -386,24 +386,24 @@ namespace Ax.Net
                     case 1:
                         // The old send state says whether a sender is already running; if it was
                         // idle the data is returned so the caller starts it.
-                        bool temp5 = SwapSendState(true);
+                        bool addedWhileSending = SwapSendState(true);
                         Datacache.Add(data);
-                        if (temp5) break;
+                        if (addedWhileSending) break;
                         return data;
                     case 2:
-                        bool temp3 = SwapSendState(true);
+                        bool insertedWhileSending = SwapSendState(true);
                         Datacache.Insert(0, data);
-                        if (temp3) break;
+                        if (insertedWhileSending) break;
                         return data;
                     case 3:
                         if (Datacache.Count > 0)
                         {
-                            var re5 = Datacache[0];
+                            var first = Datacache[0];
                             Datacache.RemoveAt(0);
                             // Taking an item keeps the state busy; an empty queue sets it back to
                             // idle.
                             SwapSendState(true);
-                            return re5;
+                            return first;
                         }
                         SwapSendState(false);
                         break;

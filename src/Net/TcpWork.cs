@@ -208,7 +208,7 @@ namespace Ax.Net
             ManageSendData(null, 0);
             ManagePacket(0, 3);
             OnSendCache(null, true);
-            RegisterDictHandlerByte(0x0, null, 3);
+            ManageReceiveEntry(0x0, null, 3);
             lock (receiveBufLock)
             {
                 receiveCache.Clear();
