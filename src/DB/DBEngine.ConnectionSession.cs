@@ -43,7 +43,7 @@ namespace Ax.DB
 				}
 				catch (Exception ex)
 				{
-					this.engine.ExceptionHandle(CreateException.EXECUTECOMMANDERROR, ex.Message);
+					this.engine.ExceptionHandle(DBConstants.EXECUTECOMMANDERROR, ex.Message);
 					return false;
 				}
 				this.transaction.Dispose();

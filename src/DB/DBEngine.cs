@@ -55,10 +55,10 @@ namespace Ax.DB
 			{
 				this._dataType = value;
 				// Changing the type re-parses the stored connection string for the new provider.
-				this._fileName = this.SetConnString(this._connStr);
+				this._providerConnStr = this.SetConnString(this._connStr);
 			}
 		}
-		private string _fileName = string.Empty;
+		private string _providerConnStr = string.Empty;
 		/// <summary>
 		/// 获取或设置连接字符串
 		/// </summary>
@@ -69,7 +69,7 @@ namespace Ax.DB
 			set
 			{
 				this._connStr = value;
-				this._fileName = this.SetConnString(this._connStr);
+				this._providerConnStr = this.SetConnString(this._connStr);
 			}
 		}
 		private bool _onlyExport = true;
@@ -83,7 +83,7 @@ namespace Ax.DB
 			set
 			{
 				this._onlyExport = value;
-				this._fileName = this.SetConnString(this._connStr);
+				this._providerConnStr = this.SetConnString(this._connStr);
 			}
 		}
 
@@ -279,7 +279,7 @@ namespace Ax.DB
 			{
 				this.CloseContext();
 
-				this.ExceptionHandle(CreateException.SQLEXECUTEREADERERROR, CreateException.SQLEXECUTEREADERERRORMessage + sqlCmd + CreateException.HandEmpty + ex.Message);
+				this.ExceptionHandle(DBConstants.SQLEXECUTEREADERERROR, DBConstants.SQLEXECUTEREADERERRORMessage + sqlCmd + DBConstants.HandEmpty + ex.Message);
 			}
 
 			// The command is disposed before the reader is returned, and the reader keeps working.
@@ -357,7 +357,7 @@ namespace Ax.DB
 			{
 				table.Dispose();
 				table = null;
-				this.ExceptionHandle(CreateException.GETDATATABLEEEROR, CreateException.SQLEXECUTEREADERERRORMessage + sqlCmd + CreateException.HandEmpty + ex.Message);
+				this.ExceptionHandle(DBConstants.GETDATATABLEEEROR, DBConstants.SQLEXECUTEREADERERRORMessage + sqlCmd + DBConstants.HandEmpty + ex.Message);
 			}
 
 			cmd.Dispose();
@@ -380,14 +380,14 @@ namespace Ax.DB
 			// Ceiling division gives the page count. For example, 10 rows with pageSize 4 give 2
 			// full pages plus a third holding 2 rows. A pageSize of 0 throws
 			// DivideByZeroException.
-			int pagiRemainder = lRowsCount / pageSize;
-			int pagiQuotient;
-			if (pagiRemainder * pageSize < lRowsCount)
-				pagiQuotient = pagiRemainder + 1;
+			int fullPages = lRowsCount / pageSize;
+			int pageCount;
+			if (fullPages * pageSize < lRowsCount)
+				pageCount = fullPages + 1;
 			else
-				pagiQuotient = pagiRemainder;
+				pageCount = fullPages;
 
-			for (int p = 0; p < pagiQuotient; ++p)
+			for (int p = 0; p < pageCount; ++p)
 			{
 				DataTable n_dt = editTable.Clone();
 				// Each page table is named after the source table with its zero-based page index
@@ -477,8 +477,8 @@ namespace Ax.DB
 			}
 			catch (Exception ex)
 			{
-				this.ExceptionHandle(CreateException.EXECUTECOMMANDERROR,
-						CreateException.SQLEXECUTEREADERERRORMessage + cmd.CommandText + CreateException.HandEmpty + ex.Message);
+				this.ExceptionHandle(DBConstants.EXECUTECOMMANDERROR,
+						DBConstants.SQLEXECUTEREADERERRORMessage + cmd.CommandText + DBConstants.HandEmpty + ex.Message);
 			}
 
 			this.CloseContext();
@@ -521,8 +521,8 @@ namespace Ax.DB
 			}
 			catch (Exception ex)
 			{
-				this.ExceptionHandle(CreateException.EXECUTECOMMANDERROR,
-						CreateException.SQLEXECUTEREADERERRORMessage + sqlCmd + CreateException.HandEmpty + ex.Message);
+				this.ExceptionHandle(DBConstants.EXECUTECOMMANDERROR,
+						DBConstants.SQLEXECUTEREADERERRORMessage + sqlCmd + DBConstants.HandEmpty + ex.Message);
 			}
 
 			this.CloseContext();
@@ -565,19 +565,19 @@ namespace Ax.DB
 			if (parameters != null) cmd.Parameters.AddRange(parameters);
 			cmd.CommandType = type;
 			cmd.CommandText = sqlCmd;
-			Object odj = null;
+			Object result = null;
 			try
 			{
-				odj = cmd.ExecuteScalar();
+				result = cmd.ExecuteScalar();
 				cmd.Dispose();
 			}
 			catch (Exception ex)
 			{
-				this.ExceptionHandle(CreateException.EXECUTESCALARERROR,
-						CreateException.SQLEXECUTEREADERERRORMessage + sqlCmd + CreateException.HandEmpty + ex.Message);
+				this.ExceptionHandle(DBConstants.EXECUTESCALARERROR,
+						DBConstants.SQLEXECUTEREADERERRORMessage + sqlCmd + DBConstants.HandEmpty + ex.Message);
 			}
 			this.CloseContext();
-			return odj;
+			return result;
 		}
 		#endregion
 
@@ -628,7 +628,7 @@ namespace Ax.DB
 			}
 			catch (Exception ex)
 			{
-				this.ExceptionHandle(CreateException.UPDATAERROR, ex.Message);
+				this.ExceptionHandle(DBConstants.UPDATAERROR, ex.Message);
 				flag = false;
 			}
 			sda.Dispose();
@@ -720,7 +720,7 @@ namespace Ax.DB
 				}
 				catch (Exception ex)
 				{
-					this.ExceptionHandle(CreateException.UPDATASETERROR, ex.Message);
+					this.ExceptionHandle(DBConstants.UPDATASETERROR, ex.Message);
 					flag = false;
 					// Stops at the first failing table. Tables updated before it remain written.
 					break;
@@ -754,7 +754,7 @@ namespace Ax.DB
 			string fieldInfoSql = null;
 			foreach (DataRow fieldInfoRow in fieldInfoTable.Rows)
 			{
-				fieldInfoSql += ",[" + fieldInfoRow[CreateException.FIELD_NAME] + "] " + fieldInfoRow[CreateException.FIELD_TYPE];
+				fieldInfoSql += ",[" + fieldInfoRow[DBConstants.FIELD_NAME] + "] " + fieldInfoRow[DBConstants.FIELD_TYPE];
 			}
 			fieldInfoSql = fieldInfoSql.Remove(0, 1);
 
@@ -772,8 +772,8 @@ namespace Ax.DB
 				// The first page goes to tabName itself and later pages to tabName1, tabName2 and
 				// so on. The insert text is rewritten to point at each page's table.
 				string pageNo = (pageTableCount > 0) ? pageTableCount.ToString() : null;
-				this.ExecuteCommand("Create table " + (tabName) + (pageNo) + "(" + (fieldInfoSql) + ")");
-				sda.InsertCommand.CommandText = insertSql.Replace("insert into " + (tabName), "insert into " + (tabName) + (pageNo));
+				this.ExecuteCommand("Create table " + tabName + pageNo + "(" + fieldInfoSql + ")");
+				sda.InsertCommand.CommandText = insertSql.Replace("insert into " + tabName, "insert into " + tabName + pageNo);
 				// AcceptChanges followed by SetAdded makes every row count as new, so the adapter
 				// inserts all of them whatever their earlier state.
 				tableEditPage.AcceptChanges();
@@ -786,7 +786,7 @@ namespace Ax.DB
 				}
 				catch (Exception ex)
 				{
-					this.ExceptionHandle(CreateException.UPEXCELERROR, ex.Message);
+					this.ExceptionHandle(DBConstants.UPEXCELERROR, ex.Message);
 					// On failure, pages written before this one stay in place.
 					return false;
 				}
@@ -809,23 +809,23 @@ namespace Ax.DB
 			switch (this.DataType)
 			{
 				case DataType.SQL:
-					dt = this.GetDataTable(CreateException.SQLSERVERGETTABLESLIST);
+					dt = this.GetDataTable(DBConstants.SQLSERVERGETTABLESLIST);
 					break;
 				case DataType.Oracle:
-					dt = this.GetDataTable(CreateException.ORACLEGETTABLESLIST);
+					dt = this.GetDataTable(DBConstants.ORACLEGETTABLESLIST);
 					break;
 				default:
 					if (!this.Open()) return null;
 
 					// ODBC connections have no OLE DB schema rowsets and answer through GetSchema.
 					DbConnection dbConn = this._dbContexts[Thread.CurrentThread.ManagedThreadId].GetDbConn();
-					dt = dbConn is OleDbConnection odbConn ? odbConn.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, new object[] { null, null, null, CreateException.TABLETYPE })
+					dt = dbConn is OleDbConnection odbConn ? odbConn.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, new object[] { null, null, null, DBConstants.TABLETYPE })
 						: dbConn.GetSchema("Tables");
 					this.CloseContext();
 					for (int i = dt.Columns.Count - 1; i > -1; --i)
 					{
 						string columnName = dt.Columns[i].ColumnName.ToLower();
-						if (columnName != CreateException.TABLE_NAME && columnName != CreateException.TABLE_SCHEMA && columnName != CreateException.TABLE_TYPE)
+						if (columnName != DBConstants.TABLE_NAME && columnName != DBConstants.TABLE_SCHEMA && columnName != DBConstants.TABLE_TYPE)
 							dt.Columns.RemoveAt(i);
 					}
 					break;
@@ -842,20 +842,20 @@ namespace Ax.DB
 			switch (this.DataType)
 			{
 				case DataType.SQL:
-					object oso = this.ExecuteScalar("Select Distinct Name from SysObjects where xType='U' and name = '" + EscapeSqlValue(tabName) + "'", CommandType.Text);
-					return oso == null ? false : true;
+					object sqlName = this.ExecuteScalar("Select Distinct Name from SysObjects where xType='U' and name = '" + EscapeSqlValue(tabName) + "'", CommandType.Text);
+					return sqlName != null;
 				case DataType.Oracle:
-					object ooa = this.ExecuteScalar("Select Distinct table_name from all_tables where tablespace_name is not null and table_name='" + EscapeSqlValue(tabName) + "'", CommandType.Text);
-					return ooa == null ? false : true;
+					object oracleName = this.ExecuteScalar("Select Distinct table_name from all_tables where tablespace_name is not null and table_name='" + EscapeSqlValue(tabName) + "'", CommandType.Text);
+					return oracleName != null;
 				default:
 					if (!this.Open()) return false;
 
 					DbConnection dbConn = this._dbContexts[Thread.CurrentThread.ManagedThreadId].GetDbConn();
-					DataTable dt = dbConn is OleDbConnection odbConn ? odbConn.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, new object[] { null, null, tabName, CreateException.TABLETYPE })
+					DataTable dt = dbConn is OleDbConnection odbConn ? odbConn.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, new object[] { null, null, tabName, DBConstants.TABLETYPE })
 						: dbConn.GetSchema("Tables", new string[] { null, null, tabName });
 					this.CloseContext();
 
-					return dt.Rows.Count > 0 ? true : false;
+					return dt.Rows.Count > 0;
 			}
 		}
 
@@ -888,7 +888,7 @@ namespace Ax.DB
 					for (int i = dt.Columns.Count - 1; i > -1; --i)
 					{
 						string columnName = dt.Columns[i].ColumnName.ToLower();
-						if (columnName != CreateException.COLUMN_NAME && columnName != CreateException.COLUMN_DATATYPE && columnName != CreateException.COLUMN_DESCRIPTION && columnName != CreateException.COLUMN_ISNULLABLE)
+						if (columnName != DBConstants.COLUMN_NAME && columnName != DBConstants.COLUMN_DATATYPE && columnName != DBConstants.COLUMN_DESCRIPTION && columnName != DBConstants.COLUMN_ISNULLABLE)
 							dt.Columns.RemoveAt(i);
 					}
 					break;
@@ -906,14 +906,14 @@ namespace Ax.DB
 			switch (this.DataType)
 			{
 				case DataType.SQL:
-					dt = this.GetDataTable(CreateException.SQLISSCHEMAOWNER);
+					dt = this.GetDataTable(DBConstants.SQLPROCEDURELIST);
 					break;
 				case DataType.Oracle:
-					dt = this.GetDataTable(CreateException.ORACLEISSCHEMAOWNER);
+					dt = this.GetDataTable(DBConstants.ORACLEPROCEDURELIST);
 					break;
 				default:
 					dt = new DataTable();
-					dt.Columns.Add(CreateException.SP_NAME);
+					dt.Columns.Add(DBConstants.SP_NAME);
 					break;
 			}
 			return dt;
@@ -931,11 +931,11 @@ namespace Ax.DB
 			switch (this.DataType)
 			{
 				case DataType.SQL:
-					sqlCmd = CreateException.SQLPROCEDURELIST + EscapeSqlValue(procedName) + "'";
+					sqlCmd = DBConstants.SQLPROCEDURETEXT + EscapeSqlValue(procedName) + "'";
 					dt = this.GetDataTable(sqlCmd);
 					break;
 				case DataType.Oracle:
-					sqlCmd = CreateException.ORACLEPROCEDURELIST + EscapeSqlValue(procedName) + "'";
+					sqlCmd = DBConstants.ORACLEPROCEDURETEXT + EscapeSqlValue(procedName) + "'";
 					dt = this.GetDataTable(sqlCmd);
 					break;
 				default:
@@ -970,24 +970,24 @@ namespace Ax.DB
 			// queued.
 			switch (method.ToLower())
 			{
-				case CreateException.TRYCONNECTION:
+				case DBConstants.TRYCONNECTION:
 					wcb = new WaitCallback(AsyncTryConnection);
 					break;
-				case CreateException.GETDATASET:
+				case DBConstants.GETDATASET:
 					wcb = new WaitCallback(AsyncGetDataSet);
 					break;
-				case CreateException.GETDATATABLE:
+				case DBConstants.GETDATATABLE:
 					wcb = new WaitCallback(AsyncGetDataTable);
 					break;
-				case CreateException.EXECUTECOMMAND:
+				case DBConstants.EXECUTECOMMAND:
 					wcb = new WaitCallback(AsyncExecuteCommand);
 					break;
-				case CreateException.EXECUTESCALAR:
+				case DBConstants.EXECUTESCALAR:
 					wcb = new WaitCallback(AsyncExecuteScalar);
 					break;
 				default:
-					this.ExceptionHandle(CreateException.METHODISNOTEXISTLOG,
-							CreateException.FUNCTION1 + method + CreateException.FUNITINT2M1CTION3);
+					this.ExceptionHandle(DBConstants.METHODISNOTEXISTLOG,
+							DBConstants.METHODISNOTEXISTMessage1 + method + DBConstants.METHODISNOTEXISTMessage2);
 					return;
 			}
 			// The worker gets an object array holding the transaction id followed by the caller's
@@ -1006,10 +1006,10 @@ namespace Ax.DB
 			if (pkSet == null)
 				return false;
 
-			if (pkSet.Select(CreateException.FILTER_PRIMARY).Length == 0)
+			if (pkSet.Select(DBConstants.FILTER_PRIMARY).Length == 0)
 			{
-				this.ExceptionHandle(CreateException.ENTITYEXISTSLOG,
-						CreateException.PRIMARYKEYNOEXISTSTABLEINFO);
+				this.ExceptionHandle(DBConstants.ENTITYEXISTSLOG,
+						DBConstants.PRIMARYKEYNOEXISTSTABLEINFO);
 				return false;
 			}
 
@@ -1025,15 +1025,15 @@ namespace Ax.DB
 			bool flag = false;
 			try
 			{
-				DataTable redt = new DataTable();
-				sda.Fill(redt);
-				flag = (redt.Rows.Count > 0);
-				redt.Dispose();
+				DataTable found = new DataTable();
+				sda.Fill(found);
+				flag = (found.Rows.Count > 0);
+				found.Dispose();
 			}
 			catch (Exception ex)
 			{
-				this.ExceptionHandle(CreateException.ENTITYEXISTSLOG,
-						CreateException.ENTITYSELECTEXECUTE + cmd.CommandText + CreateException.HandEmpty + ex.Message);
+				this.ExceptionHandle(DBConstants.ENTITYEXISTSLOG,
+						DBConstants.ENTITYSELECTEXECUTE + cmd.CommandText + DBConstants.HandEmpty + ex.Message);
 				flag = false;
 			}
 			sda.Dispose();
@@ -1078,10 +1078,10 @@ namespace Ax.DB
 			if (parameterDict == null)
 				return false;
 
-			if (parameterDict.Select(CreateException.FILTER_PRIMARY).Length == 0)
+			if (parameterDict.Select(DBConstants.FILTER_PRIMARY).Length == 0)
 			{
-				this.ExceptionHandle(CreateException.ENTITYSELECTLOG,
-						CreateException.PRIMARYKEYNOEXISTSTABLEINFO);
+				this.ExceptionHandle(DBConstants.ENTITYSELECTLOG,
+						DBConstants.PRIMARYKEYNOEXISTSTABLEINFO);
 				return false;
 			}
 
@@ -1102,8 +1102,8 @@ namespace Ax.DB
 			}
 			catch (Exception ex)
 			{
-				this.ExceptionHandle(CreateException.ENTITYSELECTLOG,
-						CreateException.ENTITYSELECTEXECUTE + cmd.CommandText + CreateException.HandEmpty + ex.Message);
+				this.ExceptionHandle(DBConstants.ENTITYSELECTLOG,
+						DBConstants.ENTITYSELECTEXECUTE + cmd.CommandText + DBConstants.HandEmpty + ex.Message);
 				this.CloseContext();
 				return false;
 			}
@@ -1115,15 +1115,15 @@ namespace Ax.DB
 			if (table.Rows.Count == 0)
 				return false;
 
-			Type SetType = entity.GetType();
+			Type entityType = entity.GetType();
 			bool flag = true;
 
-			DataRow[] dfcdr = parameterDict.Select(CreateException.FILTER_UNPRIMARY);
-			foreach (DataRow info in dfcdr)
+			DataRow[] fieldRows = parameterDict.Select(DBConstants.FILTER_UNPRIMARY);
+			foreach (DataRow info in fieldRows)
 			{
-				string tableFiledName = info[CreateException.FIELD_NAME].ToString();
-				string propertyName = info[CreateException.PROPERTY_NAME].ToString();
-				PropertyInfo property = SetType.GetProperty(propertyName);
+				string tableFiledName = info[DBConstants.FIELD_NAME].ToString();
+				string propertyName = info[DBConstants.PROPERTY_NAME].ToString();
+				PropertyInfo property = entityType.GetProperty(propertyName);
 				if (!property.CanWrite)
 					continue;
 
@@ -1163,10 +1163,10 @@ namespace Ax.DB
 				}
 				catch (Exception ex)
 				{
-					this.ExceptionHandle(CreateException.ENTITYSELECTLOG,
-							CreateException.ENTITYSELECTTABLENAMEERROR + parameterDict.TableName +
-							CreateException.ENTITYSELECTTABLENAMEERROR + tableFiledName +
-							CreateException.UNSELECTPROPERTYNAMEERROR + propertyName + CreateException.HandEmpty + ex.Message);
+					this.ExceptionHandle(DBConstants.ENTITYSELECTLOG,
+							DBConstants.ENTITYSELECTSEPARATOR + parameterDict.TableName +
+							DBConstants.ENTITYSELECTSEPARATOR + tableFiledName +
+							DBConstants.UNSELECTPROPERTYNAMEERROR + propertyName + DBConstants.HandEmpty + ex.Message);
 					flag = false;
 					// Stops at the first conversion failure. Properties set before it keep their
 					// new values.
@@ -1192,10 +1192,10 @@ namespace Ax.DB
 			if (parameterDict == null)
 				return false;
 
-			if (parameterDict.Select(CreateException.FILTER_PRIMARY).Length == 0)
+			if (parameterDict.Select(DBConstants.FILTER_PRIMARY).Length == 0)
 			{
-				this.ExceptionHandle(CreateException.ENTITYEDITLOG,
-						CreateException.PRIMARYKEYNOEXISTSTABLEINFO);
+				this.ExceptionHandle(DBConstants.ENTITYEDITLOG,
+						DBConstants.PRIMARYKEYNOEXISTSTABLEINFO);
 				return false;
 			}
 
@@ -1212,8 +1212,8 @@ namespace Ax.DB
 			}
 			catch (Exception ex)
 			{
-				this.ExceptionHandle(CreateException.ENTITYEDITLOG,
-						CreateException.ENTITYEDITEXECUTE + cmd.CommandText + CreateException.HandEmpty + ex.Message);
+				this.ExceptionHandle(DBConstants.ENTITYEDITLOG,
+						DBConstants.ENTITYEDITEXECUTE + cmd.CommandText + DBConstants.HandEmpty + ex.Message);
 			}
 
 			cmd.Dispose();
@@ -1244,18 +1244,18 @@ namespace Ax.DB
 			{
 				cmd.ExecuteNonQuery();
 
-				DataRow[] parameterRows = parameterDict.Select(CreateException.FILTER_AUTOGENERATE);
+				DataRow[] parameterRows = parameterDict.Select(DBConstants.FILTER_AUTOGENERATE);
 				foreach (DataRow parameterRow in parameterRows)
 				{
-					PropertyInfo property = entity.GetType().GetProperty(parameterRow[CreateException.PROPERTY_NAME].ToString());
+					PropertyInfo property = entity.GetType().GetProperty(parameterRow[DBConstants.PROPERTY_NAME].ToString());
 					if (!property.CanWrite)
 						continue;
 
 					Type filedType = property.PropertyType;
-					string idName = (this.DataType == DataType.Oracle) ? CreateException.ORACLEPARAMETERHEAD : CreateException.SQLPARAMETERHEAD;
+					string idName = (this.DataType == DataType.Oracle) ? DBConstants.ORACLEPARAMETERHEAD : DBConstants.SQLPARAMETERHEAD;
 					// The generated value is read back from the output parameter named after its
 					// field.
-					Object object_id = cmd.Parameters[idName + parameterRow[CreateException.FIELD_NAME].ToString()].Value;
+					Object object_id = cmd.Parameters[idName + parameterRow[DBConstants.FIELD_NAME].ToString()].Value;
 
 					if (filedType.Equals(typeof(int)))
 						property.SetValue(entity, Convert.ToInt32(object_id), null);
@@ -1278,8 +1278,8 @@ namespace Ax.DB
 			}
 			catch (Exception ex)
 			{
-				this.ExceptionHandle(CreateException.ENTITYADDLOG,
-						CreateException.ENTITYEDITEXECUTE + cmd.CommandText + CreateException.HandEmpty + ex.Message);
+				this.ExceptionHandle(DBConstants.ENTITYADDLOG,
+						DBConstants.ENTITYEDITEXECUTE + cmd.CommandText + DBConstants.HandEmpty + ex.Message);
 			}
 
 			cmd.Dispose();
@@ -1299,10 +1299,10 @@ namespace Ax.DB
 			if (parameterDict == null)
 				return false;
 
-			if (parameterDict.Select(CreateException.FILTER_PRIMARY).Length == 0)
+			if (parameterDict.Select(DBConstants.FILTER_PRIMARY).Length == 0)
 			{
-				this.ExceptionHandle(CreateException.ENTITYDELETELOG,
-						CreateException.PRIMARYKEYNOEXISTSTABLEINFO);
+				this.ExceptionHandle(DBConstants.ENTITYDELETELOG,
+						DBConstants.PRIMARYKEYNOEXISTSTABLEINFO);
 				return false;
 			}
 
@@ -1320,8 +1320,8 @@ namespace Ax.DB
 			}
 			catch (Exception ex)
 			{
-				this.ExceptionHandle(CreateException.ENTITYDELETELOG,
-						CreateException.ENTITYEDITEXECUTE + cmd.CommandText + CreateException.HandEmpty + ex.Message);
+				this.ExceptionHandle(DBConstants.ENTITYDELETELOG,
+						DBConstants.ENTITYEDITEXECUTE + cmd.CommandText + DBConstants.HandEmpty + ex.Message);
 			}
 
 			cmd.Dispose();
@@ -1509,8 +1509,8 @@ namespace Ax.DB
 			}
 			catch
 			{
-				this.ExceptionHandle(CreateException.ENTITYHANDLELOG,
-						CreateException.INACCESSIBLEIMAGEFILE);
+				this.ExceptionHandle(DBConstants.ENTITYHANDLELOG,
+						DBConstants.INACCESSIBLEIMAGEFILE);
 				return null;
 			}
 			byte[] bitByte = ms.ToArray();
@@ -1544,9 +1544,9 @@ namespace Ax.DB
 			// Key and elide lists are lowercased and wrapped in separators, so a name only matches
 			// as a whole entry and never as part of a longer name.
 			if (keys != null)
-				keys = CreateException.HandNext + keys.ToLower() + CreateException.HandNext;
+				keys = DBConstants.HandNext + keys.ToLower() + DBConstants.HandNext;
 			if (elideItems != null)
-				elideItems = CreateException.HandNext + elideItems.ToLower() + CreateException.HandNext;
+				elideItems = DBConstants.HandNext + elideItems.ToLower() + DBConstants.HandNext;
 
 			Type entityInfo = entity.GetType();
 			object[] attributes;
@@ -1568,18 +1568,18 @@ namespace Ax.DB
 				return null;
 
 			DataTable dtParameters = new DataTable(categoryName);
-			dtParameters.Columns.Add(CreateException.FIELD_NAME);
-			dtParameters.Columns.Add(CreateException.PROPERTY_NAME);
-			dtParameters.Columns.Add(CreateException.FIELD_TYPE);
-			dtParameters.Columns.Add(CreateException.FIELD_BACKSOURCE, typeof(int));
-			dtParameters.Columns.Add(CreateException.FIELD_PROPERTYVALUE, typeof(Object));
+			dtParameters.Columns.Add(DBConstants.FIELD_NAME);
+			dtParameters.Columns.Add(DBConstants.PROPERTY_NAME);
+			dtParameters.Columns.Add(DBConstants.FIELD_TYPE);
+			dtParameters.Columns.Add(DBConstants.FIELD_BACKSOURCE, typeof(int));
+			dtParameters.Columns.Add(DBConstants.FIELD_PROPERTYVALUE, typeof(Object));
 
 			string filter = null;
 			PropertyInfo[] firstProperties = entityInfo.GetProperties();
 			foreach (PropertyInfo property in firstProperties)
 			{
 				if (elideItems != null)
-					if (elideItems.Contains(CreateException.HandNext + property.Name.ToLower() + CreateException.HandNext))
+					if (elideItems.Contains(DBConstants.HandNext + property.Name.ToLower() + DBConstants.HandNext))
 						continue;
 
 				string cagegory = null;
@@ -1621,17 +1621,17 @@ namespace Ax.DB
 				{
 					switch (cagegory.ToLower())
 					{
-						case CreateException.PRIMARY:
+						case DBConstants.PRIMARY:
 							dtParameters.Rows.Add(tableFiledName, property.Name, null, 1, filedValue);
-							filter = filter + CreateException.HandNext + tableFiledName;
+							filter = filter + DBConstants.HandNext + tableFiledName;
 							break;
-						case CreateException.AUTOGENERATE:
+						case DBConstants.AUTOGENERATE:
 							dtParameters.Rows.Add(tableFiledName, property.Name, null, 2, filedValue);
-							filter = filter + CreateException.HandNext + tableFiledName;
+							filter = filter + DBConstants.HandNext + tableFiledName;
 							break;
-						case CreateException.COMMON:
+						case DBConstants.COMMON:
 							dtParameters.Rows.Add(tableFiledName, property.Name, null, 0, filedValue);
-							filter = filter + CreateException.HandNext + tableFiledName;
+							filter = filter + DBConstants.HandNext + tableFiledName;
 							break;
 						default:
 							break;
@@ -1639,15 +1639,15 @@ namespace Ax.DB
 				}
 				else
 				{
-					if (keys.Contains(CreateException.HandNext + property.Name.ToLower() + CreateException.HandNext))
+					if (keys.Contains(DBConstants.HandNext + property.Name.ToLower() + DBConstants.HandNext))
 					{
 						dtParameters.Rows.Add(tableFiledName, property.Name, null, 1, filedValue);
-						filter = filter + CreateException.HandNext + tableFiledName;
+						filter = filter + DBConstants.HandNext + tableFiledName;
 					}
 					else
 					{
 						dtParameters.Rows.Add(tableFiledName, property.Name, null, 0, filedValue);
-						filter = filter + CreateException.HandNext + tableFiledName;
+						filter = filter + DBConstants.HandNext + tableFiledName;
 					}
 				}
 			}
@@ -1658,7 +1658,7 @@ namespace Ax.DB
 				{
 					// Extra values are treated as common columns and have no property behind them.
 					dtParameters.Rows.Add(info.Key, null, null, 0, info.Value);
-					filter = filter + CreateException.HandNext + info.Key;
+					filter = filter + DBConstants.HandNext + info.Key;
 				}
 			}
 
@@ -1672,34 +1672,34 @@ namespace Ax.DB
 			switch (this.DataType)
 			{
 				case DataType.Oracle:
-					editTableInfoSql = "Select " + (filter) + " from " + (dtParameters.TableName) + " where rownum < 0";
+					editTableInfoSql = "Select " + filter + " from " + dtParameters.TableName + " where rownum < 0";
 					break;
 				case DataType.SQL:
-					editTableInfoSql = "Select top 0 " + (filter) + " from " + (dtParameters.TableName);
+					editTableInfoSql = "Select top 0 " + filter + " from " + dtParameters.TableName;
 					break;
 				default:
-					editTableInfoSql = "Select " + (filter) + " from " + (dtParameters.TableName);
+					editTableInfoSql = "Select " + filter + " from " + dtParameters.TableName;
 					break;
 			}
 			DataTable editTable = this.QueryDataTable(editTableInfoSql);
 			if (editTable == null)
 			{
-				this.ExceptionHandle(CreateException.GETTABLECONSTRAINTDSERROR,
-						CreateException.GETTABLECONSTRAINTDSERRORMessage1 + (entityInfo.FullName) + CreateException.GETTABLECONSTRAINTDSERRORMessage2 + editTableInfoSql);
+				this.ExceptionHandle(DBConstants.GETTABLECONSTRAINTDSERROR,
+						DBConstants.GETTABLECONSTRAINTDSERRORMessage1 + entityInfo.FullName + DBConstants.GETTABLECONSTRAINTDSERRORMessage2 + editTableInfoSql);
 				return null;
 			}
 			foreach (DataRow dtParameterRow in dtParameters.Rows)
 			{
-				string fieldName = dtParameterRow[CreateException.FIELD_NAME].ToString();
+				string fieldName = dtParameterRow[DBConstants.FIELD_NAME].ToString();
 				if (!editTable.Columns.Contains(fieldName))
 				{
-					this.ExceptionHandle(CreateException.GETTABLECONSTRAINTDSERROR,
-							CreateException.GETTABLECONSTRAINTDSERRORMessage1 + (entityInfo.FullName) + CreateException.GETTABLECONSTRAINTDSERRORMessage4 + (fieldName) + CreateException.GETTABLECONSTRAINTDSERRORMessage5);
+					this.ExceptionHandle(DBConstants.GETTABLECONSTRAINTDSERROR,
+							DBConstants.GETTABLECONSTRAINTDSERRORMessage1 + entityInfo.FullName + DBConstants.GETTABLECONSTRAINTDSERRORMessage4 + fieldName + DBConstants.GETTABLECONSTRAINTDSERRORMessage5);
 				}
 
 				// Each row receives the .NET type name of its column, and CreateParameter uses
 				// that name to choose a DbType.
-				dtParameterRow[CreateException.FIELD_TYPE] = editTable.Columns[fieldName].DataType.Name;
+				dtParameterRow[DBConstants.FIELD_TYPE] = editTable.Columns[fieldName].DataType.Name;
 			}
 			return dtParameters;
 		}
@@ -1719,13 +1719,13 @@ namespace Ax.DB
 			switch (this.DataType)
 			{
 				case DataType.Oracle:
-					sqlCmd = CreateException.ORACLEGETTABLECONSTRAINT;
+					sqlCmd = DBConstants.ORACLEGETTABLECONSTRAINT;
 					break;
 				case DataType.SQL:
-					sqlCmd = CreateException.SQLGETTABLECONSTRAINT1 + (editTableName) + CreateException.SQLGETTABLECONSTRAINT2;
+					sqlCmd = DBConstants.SQLGETTABLECONSTRAINT1 + editTableName + DBConstants.SQLGETTABLECONSTRAINT2;
 					break;
 				default:
-					sqlCmd = CreateException.OLEGETTABLECONSTRAINT1 + (editTableName) + CreateException.OLEGETTABLECONSTRAINT2;
+					sqlCmd = DBConstants.OLEGETTABLECONSTRAINT1 + editTableName + DBConstants.OLEGETTABLECONSTRAINT2;
 					break;
 			}
 			DataTable fieldInfoSet = this.QueryDataTable(sqlCmd);
@@ -1734,15 +1734,15 @@ namespace Ax.DB
 				return null;
 
 			if (primaryKey != null)
-				primaryKey = CreateException.HandNext + primaryKey.ToLower() + CreateException.HandNext;
+				primaryKey = DBConstants.HandNext + primaryKey.ToLower() + DBConstants.HandNext;
 			if (autoField != null)
-				autoField = CreateException.HandNext + autoField.ToLower() + CreateException.HandNext;
+				autoField = DBConstants.HandNext + autoField.ToLower() + DBConstants.HandNext;
 
 			DataTable pkSet = new DataTable(editTableName);
-			pkSet.Columns.Add(CreateException.FIELD_NAME);
-			pkSet.Columns.Add(CreateException.FIELD_TYPE);
-			pkSet.Columns.Add(CreateException.FIELD_BACKSOURCE, typeof(int));
-			pkSet.Columns.Add(CreateException.FIELD_PROPERTYVALUE, typeof(Object));
+			pkSet.Columns.Add(DBConstants.FIELD_NAME);
+			pkSet.Columns.Add(DBConstants.FIELD_TYPE);
+			pkSet.Columns.Add(DBConstants.FIELD_BACKSOURCE, typeof(int));
+			pkSet.Columns.Add(DBConstants.FIELD_PROPERTYVALUE, typeof(Object));
 			foreach (DataColumn fieldInfo in fieldInfoSet.Columns)
 			{
 				string fieldName = fieldInfo.ColumnName.ToLower();
@@ -1753,7 +1753,7 @@ namespace Ax.DB
 				string fieldType = fieldInfo.DataType.Name;
 				if (autoField != null)
 				{
-					if (autoField.Contains(CreateException.HandNext + fieldName + CreateException.HandNext))
+					if (autoField.Contains(DBConstants.HandNext + fieldName + DBConstants.HandNext))
 					{
 						pkSet.Rows.Add(fieldName, fieldType, 2);
 						continue;
@@ -1761,7 +1761,7 @@ namespace Ax.DB
 				}
 				if (primaryKey != null)
 				{
-					if (primaryKey.Contains(CreateException.HandNext + fieldName + CreateException.HandNext))
+					if (primaryKey.Contains(DBConstants.HandNext + fieldName + DBConstants.HandNext))
 					{
 						pkSet.Rows.Add(fieldName, fieldType, 1);
 						continue;
@@ -1782,10 +1782,10 @@ namespace Ax.DB
 		private DataTable GetTableConstraintDS(DataTable editTable, string editTableName)
 		{
 			DataTable pkSet = new DataTable(editTableName);
-			pkSet.Columns.Add(CreateException.FIELD_NAME);
-			pkSet.Columns.Add(CreateException.FIELD_TYPE);
-			pkSet.Columns.Add(CreateException.FIELD_BACKSOURCE, typeof(int));
-			pkSet.Columns.Add(CreateException.FIELD_PROPERTYVALUE, typeof(Object));
+			pkSet.Columns.Add(DBConstants.FIELD_NAME);
+			pkSet.Columns.Add(DBConstants.FIELD_TYPE);
+			pkSet.Columns.Add(DBConstants.FIELD_BACKSOURCE, typeof(int));
+			pkSet.Columns.Add(DBConstants.FIELD_PROPERTYVALUE, typeof(Object));
 			foreach (DataColumn fieldInfo in editTable.Columns)
 			{
 				string fieldName = fieldInfo.ColumnName.ToLower();
@@ -1804,29 +1804,29 @@ namespace Ax.DB
 		{
 			switch (typeName.ToLower())
 			{
-				case CreateException.BOOLEANLOWERCASE:
-					return CreateException.BIT;
-				case CreateException.INT16LOWERCASE:
-					return CreateException.SMALLINT;
-				case CreateException.INT:
-				case CreateException.INT32LOWERCASE:
-					return CreateException.INT;
-				case CreateException.INT64LOWERCASE:
-					return CreateException.BIGINT;
-				case CreateException.DECIMALLOWERCASE:
-					return CreateException.DECIMAL;
-				case CreateException.REAL:
-					return CreateException.REAL;
-				case CreateException.DATETIMELOWERCASE:
-					return CreateException.DATETIME;
-				case CreateException.FLOATORSINGLE:
-					return CreateException.FLOATORSINGLE;
-				case CreateException.BYTELOWERCASE:
-					return CreateException.TINYINT;
-				case CreateException.BYTESLOWERCASE:
-					return CreateException.IMAGE;
+				case DBConstants.BOOLEANLOWERCASE:
+					return DBConstants.BIT;
+				case DBConstants.INT16LOWERCASE:
+					return DBConstants.SMALLINT;
+				case DBConstants.INT:
+				case DBConstants.INT32LOWERCASE:
+					return DBConstants.INT;
+				case DBConstants.INT64LOWERCASE:
+					return DBConstants.BIGINT;
+				case DBConstants.DECIMALLOWERCASE:
+					return DBConstants.DECIMAL;
+				case DBConstants.REAL:
+					return DBConstants.REAL;
+				case DBConstants.DATETIMELOWERCASE:
+					return DBConstants.DATETIME;
+				case DBConstants.FLOATORSINGLE:
+					return DBConstants.FLOATORSINGLE;
+				case DBConstants.BYTELOWERCASE:
+					return DBConstants.TINYINT;
+				case DBConstants.BYTESLOWERCASE:
+					return DBConstants.IMAGE;
 				default:
-					return CreateException.NVARCHAR255;
+					return DBConstants.NVARCHAR255;
 			}
 		}
 
@@ -1852,7 +1852,7 @@ namespace Ax.DB
 			}
 			catch (Exception ex)
 			{
-				this.ExceptionHandle(CreateException.QUERYDATATABLEERROR, ex.Message);
+				this.ExceptionHandle(DBConstants.QUERYDATATABLEERROR, ex.Message);
 				table.Dispose();
 				table = null;
 				this.CloseContext();
@@ -1884,7 +1884,7 @@ namespace Ax.DB
 			}
 			catch (Exception ex)
 			{
-				this.ExceptionHandle(CreateException.UPDATAERROR, ex.Message);
+				this.ExceptionHandle(DBConstants.UPDATAERROR, ex.Message);
 				flag = false;
 			}
 			return flag;
@@ -1918,18 +1918,18 @@ namespace Ax.DB
 			string sets = null;
 			string output = null;
 			cmd.Parameters.Clear();
-			string head = (this.DataType == DataType.Oracle) ? CreateException.ORACLEPARAMETERHEAD : CreateException.SQLPARAMETERHEAD;
+			string head = (this.DataType == DataType.Oracle) ? DBConstants.ORACLEPARAMETERHEAD : DBConstants.SQLPARAMETERHEAD;
 
 			switch (handle)
 			{
 				case HandleType.Add:
 					foreach (DataRow row in pkSet.Rows)
 					{
-						fieldName = row[CreateException.FIELD_NAME].ToString();
-						if (row[CreateException.FIELD_BACKSOURCE].ToString() == CreateException.AUTOGENERATEVALUE)
+						fieldName = row[DBConstants.FIELD_NAME].ToString();
+						if (row[DBConstants.FIELD_BACKSOURCE].ToString() == DBConstants.AUTOGENERATEVALUE)
 						{
-							output = CreateException.INSERTOUTPUT1 + head + fieldName + CreateException.INSERTOUTPUT2 + head + head + CreateException.INSERTOUTPUT3;
-							DbParameter outParameter = this.CreateParameter(fieldName, row[CreateException.FIELD_TYPE].ToString(), null);
+							output = DBConstants.INSERTOUTPUT1 + head + fieldName + DBConstants.INSERTOUTPUT2 + head + head + DBConstants.INSERTOUTPUT3;
+							DbParameter outParameter = this.CreateParameter(fieldName, row[DBConstants.FIELD_TYPE].ToString(), null);
 							outParameter.Direction = ParameterDirection.Output;
 							outParameter.SourceVersion = DataRowVersion.Default;
 							cmd.Parameters.Add(outParameter);
@@ -1937,9 +1937,9 @@ namespace Ax.DB
 						}
 						else
 						{
-							fields = fields + CreateException.FIELDBEGIN + fieldName + CreateException.FIELDEND;
-							values = values + CreateException.HandNext + head + fieldName;
-							cmd.Parameters.Add(this.CreateParameter(fieldName, row[CreateException.FIELD_TYPE].ToString(), row[CreateException.FIELD_PROPERTYVALUE]));
+							fields = fields + DBConstants.FIELDBEGIN + fieldName + DBConstants.FIELDEND;
+							values = values + DBConstants.HandNext + head + fieldName;
+							cmd.Parameters.Add(this.CreateParameter(fieldName, row[DBConstants.FIELD_TYPE].ToString(), row[DBConstants.FIELD_PROPERTYVALUE]));
 						}
 					}
 					// Strips the one-character separator in front of the first field and the first
@@ -1948,55 +1948,55 @@ namespace Ax.DB
 						fields = fields.Remove(0, 1);
 					if (values != null)
 						values = values.Remove(0, 1);
-					cmd.CommandText = CreateException.INSERTINTO + pkSet.TableName + CreateException.INSERTFIELDS + fields + CreateException.INSERTVALUES + values + CreateException.INSERTEND + output;
+					cmd.CommandText = DBConstants.INSERTINTO + pkSet.TableName + DBConstants.INSERTFIELDS + fields + DBConstants.INSERTVALUES + values + DBConstants.INSERTEND + output;
 					break;
 				case HandleType.Delete:
-					foreach (DataRow row in pkSet.Select(CreateException.FILTER_KEYFIELD))
+					foreach (DataRow row in pkSet.Select(DBConstants.FILTER_KEYFIELD))
 					{
-						fieldName = row[CreateException.FIELD_NAME].ToString();
-						where = where + CreateException.HandAnd + fieldName + CreateException.HandEqual + head + fieldName;
-						cmd.Parameters.Add(this.CreateParameter(fieldName, row[CreateException.FIELD_TYPE].ToString(), row[CreateException.FIELD_PROPERTYVALUE]));
+						fieldName = row[DBConstants.FIELD_NAME].ToString();
+						where = where + DBConstants.HandAnd + fieldName + DBConstants.HandEqual + head + fieldName;
+						cmd.Parameters.Add(this.CreateParameter(fieldName, row[DBConstants.FIELD_TYPE].ToString(), row[DBConstants.FIELD_PROPERTYVALUE]));
 					}
 					if (where != null)
 						where = where.Remove(0, 5);
-					cmd.CommandText = CreateException.DELETEFROM + pkSet.TableName + CreateException.SQLWHERE + where;
+					cmd.CommandText = DBConstants.DELETEFROM + pkSet.TableName + DBConstants.SQLWHERE + where;
 					break;
 				case HandleType.Edit:
-					foreach (DataRow row in pkSet.Select(CreateException.FILTER_UNPRIMARY))
+					foreach (DataRow row in pkSet.Select(DBConstants.FILTER_UNPRIMARY))
 					{
-						fieldName = row[CreateException.FIELD_NAME].ToString();
-						sets = sets + CreateException.FIELDBEGIN + fieldName + CreateException.HandEqual + head + fieldName;
-						cmd.Parameters.Add(this.CreateParameter(fieldName, row[CreateException.FIELD_TYPE].ToString(), row[CreateException.FIELD_PROPERTYVALUE]));
+						fieldName = row[DBConstants.FIELD_NAME].ToString();
+						sets = sets + DBConstants.FIELDBEGIN + fieldName + DBConstants.HandEqual + head + fieldName;
+						cmd.Parameters.Add(this.CreateParameter(fieldName, row[DBConstants.FIELD_TYPE].ToString(), row[DBConstants.FIELD_PROPERTYVALUE]));
 					}
-					foreach (DataRow row in pkSet.Select(CreateException.FILTER_KEYFIELD))
+					foreach (DataRow row in pkSet.Select(DBConstants.FILTER_KEYFIELD))
 					{
-						fieldName = row[CreateException.FIELD_NAME].ToString();
-						where = where + CreateException.HandAnd + fieldName + CreateException.HandEqual + head + fieldName;
-						cmd.Parameters.Add(this.CreateParameter(fieldName, row[CreateException.FIELD_TYPE].ToString(), row[CreateException.FIELD_PROPERTYVALUE]));
+						fieldName = row[DBConstants.FIELD_NAME].ToString();
+						where = where + DBConstants.HandAnd + fieldName + DBConstants.HandEqual + head + fieldName;
+						cmd.Parameters.Add(this.CreateParameter(fieldName, row[DBConstants.FIELD_TYPE].ToString(), row[DBConstants.FIELD_PROPERTYVALUE]));
 					}
 					if (sets != null)
 						sets = sets.Remove(0, 1);
 					if (where != null)
 						where = where.Remove(0, 5);
-					cmd.CommandText = CreateException.UPDATE + pkSet.TableName + CreateException.UPDATESET + sets + CreateException.UPDATEWHERE + where;
+					cmd.CommandText = DBConstants.UPDATE + pkSet.TableName + DBConstants.UPDATESET + sets + DBConstants.UPDATEWHERE + where;
 					break;
 				case HandleType.Select:
-					foreach (DataRow row in pkSet.Select(CreateException.FILTER_UNPRIMARY))
+					foreach (DataRow row in pkSet.Select(DBConstants.FILTER_UNPRIMARY))
 					{
-						fieldName = row[CreateException.FIELD_NAME].ToString();
-						fields = fields + CreateException.SELECTFIELDBEGIN + fieldName + CreateException.FIELDEND;
+						fieldName = row[DBConstants.FIELD_NAME].ToString();
+						fields = fields + DBConstants.SELECTFIELDBEGIN + fieldName + DBConstants.FIELDEND;
 					}
-					foreach (DataRow row in pkSet.Select(CreateException.FILTER_KEYFIELD))
+					foreach (DataRow row in pkSet.Select(DBConstants.FILTER_KEYFIELD))
 					{
-						fieldName = row[CreateException.FIELD_NAME].ToString();
-						where = where + CreateException.HandAnd + fieldName + CreateException.HandEqual + head + fieldName;
-						cmd.Parameters.Add(this.CreateParameter(fieldName, row[CreateException.FIELD_TYPE].ToString(), row[CreateException.FIELD_PROPERTYVALUE]));
+						fieldName = row[DBConstants.FIELD_NAME].ToString();
+						where = where + DBConstants.HandAnd + fieldName + DBConstants.HandEqual + head + fieldName;
+						cmd.Parameters.Add(this.CreateParameter(fieldName, row[DBConstants.FIELD_TYPE].ToString(), row[DBConstants.FIELD_PROPERTYVALUE]));
 					}
 					if (fields != null)
 						fields = fields.Remove(0, 2);
 					if (where != null)
 						where = where.Remove(0, 5);
-					cmd.CommandText = "Select " + fields + CreateException.SELECTFROM + pkSet.TableName + CreateException.SQLWHERE + where;
+					cmd.CommandText = "Select " + fields + DBConstants.SELECTFROM + pkSet.TableName + DBConstants.SQLWHERE + where;
 					break;
 			}
 		}
@@ -2011,7 +2011,7 @@ namespace Ax.DB
 		private DbParameter CreateParameter(string fieldName, string typeName, object value)
 		{
 			DbParameter parm = this.CreateParameter();
-			string head = (this.DataType == DataType.Oracle) ? CreateException.ORACLEPARAMETERHEAD : CreateException.SQLPARAMETERHEAD;
+			string head = (this.DataType == DataType.Oracle) ? DBConstants.ORACLEPARAMETERHEAD : DBConstants.SQLPARAMETERHEAD;
 			parm.ParameterName = head + fieldName;
 			// SourceColumn lets a data adapter fill this parameter from the matching column of
 			// each row.
@@ -2019,40 +2019,40 @@ namespace Ax.DB
 
 			switch (typeName.ToLower())
 			{
-				case CreateException.STRINGLOWERCASE:
+				case DBConstants.STRINGLOWERCASE:
 					parm.DbType = DbType.AnsiString;
 					break;
-				case CreateException.IMAGE:
-				case CreateException.BYTESLOWERCASE:
+				case DBConstants.IMAGE:
+				case DBConstants.BYTESLOWERCASE:
 					parm.DbType = DbType.Binary;
 					break;
-				case CreateException.BYTELOWERCASE:
+				case DBConstants.BYTELOWERCASE:
 					parm.DbType = DbType.Byte;
 					break;
-				case CreateException.INT16LOWERCASE:
+				case DBConstants.INT16LOWERCASE:
 					parm.DbType = DbType.Int16;
 					break;
-				case CreateException.INT32LOWERCASE:
+				case DBConstants.INT32LOWERCASE:
 					parm.DbType = DbType.Int32;
 					break;
-				case CreateException.INT64LOWERCASE:
+				case DBConstants.INT64LOWERCASE:
 					parm.DbType = DbType.Int64;
 					break;
-				case CreateException.DOUBLELOWERCASE:
+				case DBConstants.DOUBLELOWERCASE:
 					parm.DbType = DbType.Double;
 					break;
-				case CreateException.REAL:
-				case CreateException.SINGLELOWERCASE:
+				case DBConstants.REAL:
+				case DBConstants.SINGLELOWERCASE:
 					parm.DbType = DbType.Single;
 					break;
-				case CreateException.DECIMALLOWERCASE:
+				case DBConstants.DECIMALLOWERCASE:
 					parm.DbType = DbType.Decimal;
 					break;
-				case CreateException.DATETIMELOWERCASE:
+				case DBConstants.DATETIMELOWERCASE:
 					parm.DbType = DbType.DateTime;
 					break;
-				case CreateException.BOOLEANLOWERCASE:
-				case CreateException.BOOLEANLIMITIMAGINI:
+				case DBConstants.BOOLEANLOWERCASE:
+				case DBConstants.BIT:
 					parm.DbType = DbType.Boolean;
 					// Boolean parameters are given a fixed size of 1.
 					parm.Size = 1;
@@ -2074,7 +2074,7 @@ namespace Ax.DB
 		{
 			// With no connection string resolved, no connection is created. Open failures are
 			// logged and return null, and callers see that as failure.
-			if (string.IsNullOrEmpty(this._fileName))
+			if (string.IsNullOrEmpty(this._providerConnStr))
 				return null;
 
 			DbConnection conn = null;
@@ -2093,14 +2093,14 @@ namespace Ax.DB
 					conn = new OleDbConnection();
 					break;
 			}
-			conn.ConnectionString = this._fileName;
+			conn.ConnectionString = this._providerConnStr;
 			try
 			{
 				conn.Open();
 			}
 			catch (Exception ex)
 			{
-				SysLog.WriteLog(CreateException.CONNECTFAILURESLOG, ex.Message);
+				SysLog.WriteLog(DBConstants.CONNECTFAILURESLOG, ex.Message);
 				return null;
 			}
 			return conn;
@@ -2202,57 +2202,57 @@ namespace Ax.DB
 			{
 				// Entries without the key/value separator are ignored. Only the part before the
 				// second separator is used as the value.
-				if (!item.Contains(CreateException.ACONNSTATRINGBUILDER))
+				if (!item.Contains(DBConstants.HandAssign))
 				{
 					continue;
 				}
 
-				string[] cc = item.Split('=');
-				string dc = cc[0].Trim();
-				switch (dc.ToLower())
+				string[] pair = item.Split('=');
+				string key = pair[0].Trim();
+				switch (key.ToLower())
 				{
-					case CreateException.DATATYPE:
-						this.SetDataType(cc[1].Trim());
+					case DBConstants.DATATYPE:
+						this.SetDataType(pair[1].Trim());
 						break;
-					case CreateException.SERVER:
-					case CreateException.DATASOURCE:
-					case CreateException.HOST:
-					case CreateException.DATABASE:
-						server = cc[1].Trim();
+					case DBConstants.SERVER:
+					case DBConstants.DATASOURCE:
+					case DBConstants.HOST:
+					case DBConstants.DATABASE:
+						server = pair[1].Trim();
 						break;
-					case CreateException.PORT:
-					case CreateException.INITIALCATALOG:
-					case CreateException.DBQ:
-					case CreateException.UID:
-						database = cc[1].Trim();
+					case DBConstants.PORT:
+					case DBConstants.INITIALCATALOG:
+					case DBConstants.DBQ:
+					case DBConstants.UID:
+						database = pair[1].Trim();
 						break;
-					case CreateException.USER:
-					case CreateException.USERID:
-					case CreateException.UNAME:
-						user = cc[1].Trim();
+					case DBConstants.USER:
+					case DBConstants.USERID:
+					case DBConstants.UNAME:
+						user = pair[1].Trim();
 						break;
-					case CreateException.PASSWORD:
-					case CreateException.PWD:
-					case CreateException.PSW:
-					case CreateException.PASSWORD1:
-						password = cc[1].Trim();
+					case DBConstants.PASSWORD:
+					case DBConstants.PWD:
+					case DBConstants.PSW:
+					case DBConstants.PASSWD:
+						password = pair[1].Trim();
 						break;
-					case CreateException.EXTENSIBLESTORAGESTATEMENT:
+					case DBConstants.POOLING:
 						// Pooling and limit settings are ignored for OLE, which always runs
 						// without pooling.
 						if (this._dataType == DataType.OLE) break;
 						
 						try
 						{
-							this._pooling = bool.Parse(cc[1].Trim());
-							s_connstr = s_connstr + CreateException.HandSemicolon + dc + CreateException.ACONNSTATRINGBUILDER + cc[1];
+							this._pooling = bool.Parse(pair[1].Trim());
+							s_connstr = s_connstr + DBConstants.HandSemicolon + key + DBConstants.HandAssign + pair[1];
 						}
 						catch
 						{
-							SysLog.WriteLog(CreateException.CLOSEDLOG, CreateException.ONLYEXPORTPARSEERROR);
+							SysLog.WriteLog(DBConstants.SETCONNSTRINGLOG, DBConstants.POOLINGPARSEERROR);
 						}
 						break;
-					case CreateException.PRELOADMAXROWS:
+					case DBConstants.MAXPOOLSIZE:
 						if (this._dataType == DataType.OLE) break;
 
 						try
@@ -2260,23 +2260,23 @@ namespace Ax.DB
 							// Two is subtracted from the configured limit. For example 50 gives
 							// 48. Any result below 8, such as 9 giving 7, falls back to 100, and
 							// then the entry is not passed on.
-							this._maxCount = int.Parse(cc[1].Trim()) - 2;
+							this._maxCount = int.Parse(pair[1].Trim()) - 2;
 							if (this._maxCount < 8)
 							{
 								this._maxCount = 100;
 								break;
 							}
-							s_connstr = s_connstr + CreateException.HandSemicolon + dc + CreateException.ACONNSTATRINGBUILDER + cc[1];
+							s_connstr = s_connstr + DBConstants.HandSemicolon + key + DBConstants.HandAssign + pair[1];
 						}
 						catch
 						{
-							SysLog.WriteLog(CreateException.CLOSEDLOG, CreateException.MAXPRELOADERROR);
+							SysLog.WriteLog(DBConstants.SETCONNSTRINGLOG, DBConstants.MAXPOOLSIZEPARSEERROR);
 						}
 						break;
 					default:
 						// Unknown entries are passed through unchanged into the final connection
 						// string.
-						s_connstr = s_connstr + CreateException.HandSemicolon + dc + CreateException.ACONNSTATRINGBUILDER + cc[1];
+						s_connstr = s_connstr + DBConstants.HandSemicolon + key + DBConstants.HandAssign + pair[1];
 						break;
 				}
 			}
@@ -2290,25 +2290,25 @@ namespace Ax.DB
 					string sa = string.Empty;
 					if (user == null)
 					{
-						sa = CreateException.OLEFILENAME1;
+						sa = DBConstants.OLECONNSTR1;
 					}
 					else
 					{
-						sa = CreateException.OLEFILENAME2 + (user);
+						sa = DBConstants.OLECONNSTR2 + user;
 					}
-					cRes = CreateException.OLEFILENAME3 + (server) + CreateException.OLEFILENAME4 + (sa) + (s_connstr);
+					cRes = DBConstants.OLECONNSTR3 + server + DBConstants.OLECONNSTR4 + sa + s_connstr;
 					break;
 				case DataType.Excel:
-					cRes = CreateException.EXCELFILENAME1 + (server) + CreateException.EXCELFILENAME2 + (this._onlyExport ? CreateException.EXCELREAD1 : null) + (s_connstr);
+					cRes = DBConstants.EXCELCONNSTR1 + server + DBConstants.EXCELCONNSTR2 + (this._onlyExport ? DBConstants.EXCELREAD1 : null) + s_connstr;
 					break;
 				case DataType.Oracle:
-					cRes = CreateException.ORACLEFILENAME1 + (database) + CreateException.ORACLEFILENAME2 + (user) + CreateException.ORACLEFILENAME3 + (password) + (s_connstr);
+					cRes = DBConstants.ORACLECONNSTR1 + database + DBConstants.ORACLECONNSTR2 + user + DBConstants.ORACLECONNSTR3 + password + s_connstr;
 					break;
 				case DataType.SQL:
-					cRes = CreateException.SQLFILENAME1 + (password) + CreateException.SQLFILENAME2 + (server) + CreateException.SQLFILENAME3 + (database) + CreateException.ORACLEFILENAME2 + (user) + (s_connstr);
+					cRes = DBConstants.SQLCONNSTR1 + password + DBConstants.SQLCONNSTR2 + server + DBConstants.SQLCONNSTR3 + database + DBConstants.ORACLECONNSTR2 + user + s_connstr;
 					break;
 				case DataType.ODBC:
-					cRes = CreateException.ODBCFILENAME1 + (password) + (s_connstr);
+					cRes = DBConstants.ODBCCONNSTR1 + password + s_connstr;
 					break;
 				default:
 					return null;
@@ -2325,15 +2325,15 @@ namespace Ax.DB
 		/// <summary>
 		/// 发生异常时触发，并将相关信息输出。
 		/// </summary>
-		/// <param name="handleSearch">异常的标识。</param>
+		/// <param name="methodName">异常的标识。</param>
 		/// <param name="info">异常的相关信息。</param>
-		private void ExceptionHandle(string handleSearch, string info)
+		private void ExceptionHandle(string methodName, string info)
 		{
 			// The error is always logged, whether or not anyone handles Error.
-			SysLog.WriteLog(CreateException.HandleLogInfomation1 + this.GetType().FullName + CreateException.BUILD4 + (handleSearch) + CreateException.BUILD5, (info));
+			SysLog.WriteLog(DBConstants.ERRORLOGHEAD + this.GetType().FullName + DBConstants.ERRORLOGMETHODBEGIN + methodName + DBConstants.ERRORLOGMETHODEND, info);
 			if (this.Error == null)
 				return;
-			this.Error((handleSearch), (info), false);
+			this.Error(methodName, info, false);
 		}
 		#endregion
 
@@ -2433,7 +2433,7 @@ namespace Ax.DB
 			DbParameter[] parameters;
 			if (!ReadCommandArgs((object[])args[1], out sqlCmd, out type, out parameters))
 			{
-				this.ExceptionHandle(CreateException.ASYNCGETDATATABLELOG, CreateException.ASYNCARGUMENTSERROR);
+				this.ExceptionHandle(DBConstants.ASYNCGETDATATABLELOG, DBConstants.ASYNCARGUMENTSERROR);
 				return;
 			}
 
@@ -2456,7 +2456,7 @@ namespace Ax.DB
 			}
 			catch
 			{
-				this.ExceptionHandle(CreateException.ASYNCGETDATASETLOG, CreateException.ASYNCARGUMENTSERROR);
+				this.ExceptionHandle(DBConstants.ASYNCGETDATASETLOG, DBConstants.ASYNCARGUMENTSERROR);
 				return;
 			}
 
@@ -2476,7 +2476,7 @@ namespace Ax.DB
 			DbParameter[] parameters;
 			if (!ReadCommandArgs((object[])args[1], out sqlCmd, out type, out parameters))
 			{
-				this.ExceptionHandle(CreateException.ASYNCEXECUTECOMMANDLOG, CreateException.ASYNCARGUMENTSERROR);
+				this.ExceptionHandle(DBConstants.ASYNCEXECUTECOMMANDLOG, DBConstants.ASYNCARGUMENTSERROR);
 				return;
 			}
 
@@ -2496,7 +2496,7 @@ namespace Ax.DB
 			DbParameter[] parameters;
 			if (!ReadCommandArgs((object[])args[1], out sqlCmd, out type, out parameters))
 			{
-				this.ExceptionHandle(CreateException.ASYNCEXECUTESCALARLOG, CreateException.ASYNCARGUMENTSERROR);
+				this.ExceptionHandle(DBConstants.ASYNCEXECUTESCALARLOG, DBConstants.ASYNCARGUMENTSERROR);
 				return;
 			}
 

@@ -3,7 +3,7 @@ namespace Ax.DB
 	/// <summary>
 	/// DBEngine 使用的常量：方法名、连接字符串关键字、SQL 片段、类型名称和错误信息。
 	/// </summary>
-	internal static class CreateException
+	internal static class DBConstants
 	{
 		#region 分隔符
 		internal const string HandNext = ",";
@@ -11,7 +11,7 @@ namespace Ax.DB
 		internal const string HandEqual = " = ";
 		internal const string HandEmpty = " ";
 		internal const string HandSemicolon = ";";
-		internal const string ACONNSTATRINGBUILDER = "=";
+		internal const string HandAssign = "=";
 		#endregion
 
 		#region AsyncFunction 方法名
@@ -38,25 +38,25 @@ namespace Ax.DB
 		internal const string PASSWORD = "password";
 		internal const string PWD = "pwd";
 		internal const string PSW = "psw";
-		internal const string PASSWORD1 = "passwd";
-		internal const string EXTENSIBLESTORAGESTATEMENT = "pooling";
-		internal const string PRELOADMAXROWS = "max pool size";
+		internal const string PASSWD = "passwd";
+		internal const string POOLING = "pooling";
+		internal const string MAXPOOLSIZE = "max pool size";
 		#endregion
 
 		#region 各数据源的连接字符串
-		internal const string SQLFILENAME1 = "Password=";
-		internal const string SQLFILENAME2 = ";Data Source=";
-		internal const string SQLFILENAME3 = ";Initial Catalog=";
-		internal const string ORACLEFILENAME1 = "Data Source=";
-		internal const string ORACLEFILENAME2 = ";User ID=";
-		internal const string ORACLEFILENAME3 = ";Password=";
-		internal const string ODBCFILENAME1 = "Pwd=";
-		internal const string OLEFILENAME1 = "Persist Security Info=False";
-		internal const string OLEFILENAME2 = "User ID=";
-		internal const string OLEFILENAME3 = "Provider=Microsoft.Jet.OLEDB.4.0;Data Source=";
-		internal const string OLEFILENAME4 = ";";
-		internal const string EXCELFILENAME1 = "Provider=Microsoft.Jet.OLEDB.4.0;Data Source=";
-		internal const string EXCELFILENAME2 = ";Extended Properties=Excel 8.0";
+		internal const string SQLCONNSTR1 = "Password=";
+		internal const string SQLCONNSTR2 = ";Data Source=";
+		internal const string SQLCONNSTR3 = ";Initial Catalog=";
+		internal const string ORACLECONNSTR1 = "Data Source=";
+		internal const string ORACLECONNSTR2 = ";User ID=";
+		internal const string ORACLECONNSTR3 = ";Password=";
+		internal const string ODBCCONNSTR1 = "Pwd=";
+		internal const string OLECONNSTR1 = "Persist Security Info=False";
+		internal const string OLECONNSTR2 = "User ID=";
+		internal const string OLECONNSTR3 = "Provider=Microsoft.Jet.OLEDB.4.0;Data Source=";
+		internal const string OLECONNSTR4 = ";";
+		internal const string EXCELCONNSTR1 = "Provider=Microsoft.Jet.OLEDB.4.0;Data Source=";
+		internal const string EXCELCONNSTR2 = ";Extended Properties=Excel 8.0";
 		internal const string EXCELREAD1 = ";ReadOnly=False";
 		#endregion
 
@@ -100,13 +100,13 @@ namespace Ax.DB
 
 		#region 目录查询
 		internal const string SQLSERVERGETTABLESLIST = "select name from sysobjects where xtype = 'U' order by name";
-		internal const string SQLISSCHEMAOWNER = "select name from sysobjects where xtype = 'P' order by name";
-		internal const string SQLPROCEDURELIST = "select c.text from syscomments c inner join sysobjects o on c.id = o.id where o.name = '";
+		internal const string SQLPROCEDURELIST = "select name from sysobjects where xtype = 'P' order by name";
+		internal const string SQLPROCEDURETEXT = "select c.text from syscomments c inner join sysobjects o on c.id = o.id where o.name = '";
 		internal const string SQLGETTABLECONSTRAINT1 = "select top 0 * from ";
 		internal const string SQLGETTABLECONSTRAINT2 = "";
 		internal const string ORACLEGETTABLESLIST = "select table_name from user_tables order by table_name";
-		internal const string ORACLEISSCHEMAOWNER = "select object_name from user_objects where object_type = 'PROCEDURE'";
-		internal const string ORACLEPROCEDURELIST = "select text from user_source where name = '";
+		internal const string ORACLEPROCEDURELIST = "select object_name from user_objects where object_type = 'PROCEDURE'";
+		internal const string ORACLEPROCEDURETEXT = "select text from user_source where name = '";
 		internal const string ORACLEGETTABLECONSTRAINT = "select * from user_tab_columns where rownum < 0";
 		internal const string OLEGETTABLECONSTRAINT1 = "select * from [";
 		internal const string OLEGETTABLECONSTRAINT2 = "] where 1 = 0";
@@ -124,7 +124,6 @@ namespace Ax.DB
 		#region 类型名称
 		internal const string STRINGLOWERCASE = "string";
 		internal const string BOOLEANLOWERCASE = "boolean";
-		internal const string BOOLEANLIMITIMAGINI = "bit";
 		internal const string BYTELOWERCASE = "byte";
 		internal const string BYTESLOWERCASE = "byte[]";
 		internal const string INT16LOWERCASE = "int16";
@@ -148,9 +147,9 @@ namespace Ax.DB
 		#endregion
 
 		#region 错误信息
-		internal const string HandleLogInfomation1 = "Error in ";
-		internal const string BUILD4 = " (";
-		internal const string BUILD5 = ")";
+		internal const string ERRORLOGHEAD = "Error in ";
+		internal const string ERRORLOGMETHODBEGIN = " (";
+		internal const string ERRORLOGMETHODEND = ")";
 		internal const string SQLEXECUTEREADERERROR = "GetDataReader";
 		internal const string SQLEXECUTEREADERERRORMessage = "Failed to execute:";
 		internal const string GETDATATABLEEEROR = "GetDataTable";
@@ -161,8 +160,8 @@ namespace Ax.DB
 		internal const string UPEXCELERROR = "UpExcel";
 		internal const string QUERYDATATABLEERROR = "QueryDataTable";
 		internal const string METHODISNOTEXISTLOG = "AsyncFunction";
-		internal const string FUNCTION1 = "Method '";
-		internal const string FUNITINT2M1CTION3 = "' does not exist.";
+		internal const string METHODISNOTEXISTMessage1 = "Method '";
+		internal const string METHODISNOTEXISTMessage2 = "' does not exist.";
 		internal const string ASYNCGETDATATABLELOG = "AsyncGetDataTable";
 		internal const string ASYNCGETDATASETLOG = "AsyncGetDataSet";
 		internal const string ASYNCEXECUTECOMMANDLOG = "AsyncExecuteCommand";
@@ -177,7 +176,7 @@ namespace Ax.DB
 		internal const string PRIMARYKEYNOEXISTSTABLEINFO = "The entity has no key field.";
 		internal const string ENTITYSELECTEXECUTE = "Failed to select:";
 		internal const string ENTITYEDITEXECUTE = "Failed to execute:";
-		internal const string ENTITYSELECTTABLENAMEERROR = "/";
+		internal const string ENTITYSELECTSEPARATOR = "/";
 		internal const string UNSELECTPROPERTYNAMEERROR = " cannot be assigned to property ";
 		internal const string INACCESSIBLEIMAGEFILE = "The image cannot be saved.";
 		internal const string GETTABLECONSTRAINTDSERROR = "GetTableConstraintDS";
@@ -186,9 +185,9 @@ namespace Ax.DB
 		internal const string GETTABLECONSTRAINTDSERRORMessage4 = " maps column ";
 		internal const string GETTABLECONSTRAINTDSERRORMessage5 = ", which its table lacks.";
 		internal const string CONNECTFAILURESLOG = "OpenConnection";
-		internal const string CLOSEDLOG = "SetConnString";
-		internal const string ONLYEXPORTPARSEERROR = "Pooling must be true or false.";
-		internal const string MAXPRELOADERROR = "Max pool size must be a number.";
+		internal const string SETCONNSTRINGLOG = "SetConnString";
+		internal const string POOLINGPARSEERROR = "Pooling must be true or false.";
+		internal const string MAXPOOLSIZEPARSEERROR = "Max pool size must be a number.";
 		#endregion
 	}
 }
