@@ -91,11 +91,11 @@ namespace Ax
 
         private XmlNode? CreateNode(string xPath)
         {
-            int num = xPath.LastIndexOf('/');
-            if (num < 0)
+            int slash = xPath.LastIndexOf('/');
+            if (slash < 0)
                 return null;
-            string name = xPath.Substring(num + 1);
-            xPath = xPath.Substring(0, num);
+            string name = xPath.Substring(slash + 1);
+            xPath = xPath.Substring(0, slash);
             XmlNode? xmlNode = xml!.SelectSingleNode(xPath)!;
             if (xmlNode == null)
                 xmlNode = CreateNode(xPath);

@@ -29,7 +29,7 @@ namespace Ax.Tools
         [DispId(3)]
         string getResponseHeader(string bstrHeader);
         [DispId(1)]
-        void open([In] string bstrMethod, [In] string bstrUrl, [In] object varAsync, [In] object objectbstrUser, [In] object bstrPassword);
+        void open([In] string bstrMethod, [In] string bstrUrl, [In] object varAsync, [In] object bstrUser, [In] object bstrPassword);
         [DispId(5)]
         void send(object varBody);
         [DispId(2)]

@@ -133,12 +133,12 @@ namespace Ax.Tools
                 if (w < h)
                 {
                     rectSize.Width = spcWidth;
-                    rectSize.Height = (float)((w >= 1) ? Math.Round((double)(orgHeight * w)) : Math.Round((double)(orgHeight / w)));
+                    rectSize.Height = (float)((w >= 1) ? Math.Round(orgHeight * w) : Math.Round(orgHeight / w));
                 }
                 else if (w > h)
                 {
                     rectSize.Height = spcHeight;
-                    rectSize.Width = (float)((h >= 1) ? Math.Round((double)(orgWidth * h)) : Math.Round((double)(orgWidth / h)));
+                    rectSize.Width = (float)((h >= 1) ? Math.Round(orgWidth * h) : Math.Round(orgWidth / h));
                 }
                 else
                 {
@@ -153,12 +153,12 @@ namespace Ax.Tools
                 if (w > h)
                 {
                     rectSize.Width = spcWidth;
-                    rectSize.Height = (float)((w >= 1) ? Math.Round((double)(orgHeight / w)) : Math.Round((double)(orgHeight * w)));
+                    rectSize.Height = (float)((w >= 1) ? Math.Round(orgHeight / w) : Math.Round(orgHeight * w));
                 }
                 else if (w < h)
                 {
                     rectSize.Height = spcHeight;
-                    rectSize.Width = (float)((h >= 1) ? Math.Round((double)(orgWidth / h)) : Math.Round((double)(orgWidth * h)));
+                    rectSize.Width = (float)((h >= 1) ? Math.Round(orgWidth / h) : Math.Round(orgWidth * h));
                 }
                 else
                 {

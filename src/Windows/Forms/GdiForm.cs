@@ -59,8 +59,8 @@ namespace Ax.Windows.Forms
         {
             if (bitmap.PixelFormat != PixelFormat.Format32bppArgb)
                 return;
-            IntPtr hDc1 = Gdi32.GetDC(IntPtr.Zero);
-            IntPtr hMemDc = Gdi32.CreateCompatibleDC(hDc1);
+            IntPtr screenDc = Gdi32.GetDC(IntPtr.Zero);
+            IntPtr hMemDc = Gdi32.CreateCompatibleDC(screenDc);
             IntPtr hBitmap = IntPtr.Zero;
             IntPtr hPreBitmap = IntPtr.Zero;
             try
@@ -77,11 +77,11 @@ namespace Ax.Windows.Forms
                     SourceConstantAlpha = 255,
                     AlphaFormat = Gdi32.AC_SRC_ALPHA
                 };
-                Gdi32.UpdateLayeredWindow(Handle, hDc1, ref topPos, ref sizeWindow, hMemDc, ref pointSource, 0U, ref blend, Gdi32.ULW_ALPHA);
+                Gdi32.UpdateLayeredWindow(Handle, screenDc, ref topPos, ref sizeWindow, hMemDc, ref pointSource, 0U, ref blend, Gdi32.ULW_ALPHA);
             }
             finally
             {
-                Gdi32.ReleaseDC(IntPtr.Zero, hDc1);
+                Gdi32.ReleaseDC(IntPtr.Zero, screenDc);
                 if (hBitmap != IntPtr.Zero)
                 {
                     Gdi32.SelectObject(hMemDc, hPreBitmap);
