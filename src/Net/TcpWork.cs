@@ -236,12 +236,12 @@ namespace Ax.Net
         {
             // Commands are always 4 bytes: header 0x40 0x2A, command code, one data byte; the
             // receiver uses 4 as the default frame length.
-            var dcByte = new byte[4];
-            dcByte[0] = 0x40;
-            dcByte[1] = 0x2A;
-            dcByte[2] = (byte)command;
-            dcByte[3] = data;
-            return dcByte;
+            var frame = new byte[4];
+            frame[0] = 0x40;
+            frame[1] = 0x2A;
+            frame[2] = (byte)command;
+            frame[3] = data;
+            return frame;
         }
 
         /// <summary>
